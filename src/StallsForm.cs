@@ -490,7 +490,7 @@ internal partial class StallsForm : Form
 					}
 					foreach (Stall item2 in models)
 					{
-						Swarm.Start(item2.P, 0, g2);
+						Swarm.Start(item2, cfg, g2, null);
 					}
 				}
 				catch
