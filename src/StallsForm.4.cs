@@ -210,4 +210,8 @@ internal partial class StallsForm : Form {
       y += card.Height + 16;
     }
   }
+
+  List<Stall> SwarmStalls() { return Router.ModelStalls(cfg); }
+  Card RouterCard(int w) { throw new NotImplementedException(); }
+  Card SwarmCard(Stall s, int w) { throw new NotImplementedException(); }
 }

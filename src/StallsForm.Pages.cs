@@ -8,7 +8,4 @@ internal partial class StallsForm : Form
     void PageInstalls() { }
     void PageSettings() { }
     void PageLicence() { }
-    List<Stall> SwarmStalls() { return Router.ModelStalls(cfg); }
-    Card RouterCard(int w) { throw new NotImplementedException(); }
-    Card SwarmCard(Stall s, int w) { throw new NotImplementedException(); }
 }
