@@ -212,6 +212,120 @@ internal partial class StallsForm : Form {
   }
 
   List<Stall> SwarmStalls() { return Router.ModelStalls(cfg); }
-  Card RouterCard(int w) { throw new NotImplementedException(); }
-  Card SwarmCard(Stall s, int w) { throw new NotImplementedException(); }
+
+  // The router: its state, start and stop, its settings, the remote members and the last jobs.
+  Card RouterCard(int w) {
+    RouterSettings R = cfg.Router;
+    Card c = AddCard("Router", 0, 0, w, 100, Router.Running ? "Running at " + Router.Url : "Stopped");
+    Action ch = delegate { try { BeginInvoke(new Action(delegate { if (c.Parent != null) Show(page); })); } catch { } };
+    Router.Changed += ch;
+    c.Disposed += delegate { Router.Changed -= ch; };
+    int y = 50;
+    if (Router.Problem != string.Empty) { Txt(c, Router.Problem, 18, y, w - 36, 36, T.Bad); y += 40; }
+    Button(c, Router.Running ? "Stop the router" : "Start the router", 18, y, Router.Running ? "" : gh.S("K96UI/6COA=="), delegate {
+      string err;
+      if (Router.Running) Router.Stop();
+      else if (!Router.Start(cfg, out err)) MessageBox.Show(this, err, APP);
+      cfg.Save(); }, 0);
+    string master = Router.MasterNow(cfg);
+    Txt(c, "Master now: " + (master != string.Empty ? master : "none ready"), 200, y + 8, w - 220, 22, T.Muted);
+    y += 44;
+    Txt(c, "Mode", 18, y + 4, 70, 22, T.Text);
+    ComboBox mode = new ComboBox { Left = 90, Top = y, Width = 200, DropDownStyle = ComboBoxStyle.DropDownList };
+    foreach (string m in Router.Modes) mode.Items.Add(Router.ModeName(m));
+    mode.SelectedIndex = Array.IndexOf(Router.Modes, R.Mode);
+    mode.SelectedIndexChanged += delegate { R.Mode = Router.Modes[mode.SelectedIndex]; cfg.Save(); Show(page, true); };
+    c.Controls.Add(mode);
+    Txt(c, Router.ModeHelp(R.Mode), 310, y + 4, w - 330, 40, T.Muted);
+    y += 46;
+    Num(c, "Rounds", 18, y, 1, 10, R.Rounds, v => R.Rounds = v);
+    Num(c, "Port", 230, y, 1, 65535, R.Port, v => R.Port = v);
+    y += 36;
+    Check(c, "Open to the network (with an API key)", 18, y, R.Network, v => R.Network = v);
+    Check(c, "Start the router with this program", 330, y, R.AutoStart, v => R.AutoStart = v);
+    y += 32;
+    if (R.ApiKey != string.Empty) {
+      Txt(c, "API key", 18, y + 4, 70, 22, T.Text);
+      c.Controls.Add(new TextBox { Left = 90, Top = y, Width = 380, Text = R.ApiKey, ReadOnly = true });
+      y += 34;
+    }
+    Txt(c, "Remote members", 18, y, 300, 22, T.Text);
+    y += 26;
+    foreach (RouterMember m in R.Members.ToList()) {
+      Txt(c, m.Name + "   " + m.Url, 18, y + 6, w - 170, 22, T.Muted);
+      Button(c, "Remove", w - 140, y, "", delegate { R.Members.Remove(m); cfg.Save(); Show(page, true); }, 110);
+      y += 36;
+    }
+    Txt(c, "Name", 18, y, 150, 18, T.Muted); Txt(c, "Address", 176, y, 260, 18, T.Muted); Txt(c, "Key", 444, y, 160, 18, T.Muted);
+    y += 20;
+    TextBox mn = new TextBox { Left = 18, Top = y, Width = 150 }, mu = new TextBox { Left = 176, Top = y, Width = 260 }, mk = new TextBox { Left = 444, Top = y, Width = 160 };
+    foreach (TextBox b in new[] { mn, mu, mk }) { c.Controls.Add(b); b.TextChanged += delegate { settingsDirty = true; }; }
+    Button(c, "Add", 612, y - 3, "", delegate {
+      if (mn.Text.Trim() == string.Empty || mu.Text.Trim() == string.Empty) return;
+      R.Members.Add(new RouterMember { Name = mn.Text.Trim(), Url = mu.Text.Trim(), Key = mk.Text.Trim() });
+      cfg.Save(); Show(page, true); }, 80);
+    y += 40;
+    Txt(c, "Last jobs", 18, y, 300, 22, T.Text);
+    y += 26;
+    List<Router.Job> jobs;
+    lock (Router.History) jobs = Router.History.Take(5).ToList();
+    if (jobs.Count == 0) { Txt(c, "none yet", 18, y, 300, 22, T.Muted); y += 24; }
+    foreach (Router.Job j in jobs) {
+      Txt(c, j.At.ToString("HH:mm:ss") + "  " + j.State + "  " + Router.ModeName(j.Mode) + "  master " + j.Master + "  " + j.Seconds.ToString("0.0") + " s  "
+        + j.Question + (j.Error != string.Empty ? "  (" + j.Error + ")" : string.Empty), 18, y, w - 36, 22, j.Error != string.Empty ? T.Bad : T.Muted);
+      y += 24;
+    }
+    c.Height = y + 14;
+    return c;
+  }
+
+  // One model stall: its server's state, model file, port, context and slices, and whether the router uses it.
+  Card SwarmCard(Stall s, int w) {
+    Swarm.Server sv = Swarm.Of(s);
+    string shown = sv.State + sv.Error;
+    bool on = sv.State == "starting" || sv.State == "ready";
+    Card c = AddCard(s.Name, 0, 0, w, 100, s.IsWindows ? "On Windows" : "In its distro, runtime " + s.Runtime);
+    c.Stripe = T.Hex(s.Color);
+    Timer tm = new Timer { Interval = 1000 };
+    tm.Tick += delegate { if (c.Parent != null && sv.State + sv.Error != shown) Show(page); };
+    tm.Start();
+    c.Disposed += delegate { tm.Dispose(); };
+    int y = 52;
+    Txt(c, sv.State + (sv.Error != string.Empty ? ": " + sv.Error : string.Empty), 18, y, w - 36, 22,
+      sv.State == "failed" ? T.Bad : sv.State == "ready" ? T.Brand1 : T.Muted);
+    y += 28;
+    Txt(c, "Model: " + (s.Model != string.Empty ? s.Model : "none chosen"), 18, y + 6, w - 200, 22, T.Text);
+    Button(c, "Model file...", w - 170, y, "", delegate {
+      using (OpenFileDialog d = new OpenFileDialog { Filter = "GGUF models (*.gguf)|*.gguf|All files|*.*" })
+        if (d.ShowDialog(this) == DialogResult.OK) { s.Model = d.FileName; cfg.Save(); Show(page, true); } }, 150);
+    y += 40;
+    Num(c, "Port", 18, y, 1, 65535, s.Port, v => s.Port = v);
+    Num(c, "Context", 230, y, 512, 1048576, s.Ctx, v => s.Ctx = v);
+    y += 36;
+    List<string> sl = gpus.Where(g => { long m; return s.Slices.TryGetValue(g.Key, out m) && m > 0; }).Select(g => g.Name + " " + T.Gb(s.Slices[g.Key] / 1024.0)).ToList();
+    Txt(c, "Slices: " + (sl.Count == 0 ? "none, it runs on the CPU" : string.Join(", ", sl)), 18, y, w - 36, 22, T.Muted);
+    y += 28;
+    Check(c, "The router uses it", 18, y, !cfg.Router.Off.Contains(s.Name), v => { cfg.Router.Off.Remove(s.Name); if (!v) cfg.Router.Off.Add(s.Name); });
+    y += 34;
+    Button(c, on ? "Stop" : "Start", 18, y, on ? "" : gh.S("K96UI/6COA=="), delegate {
+      if (on) Swarm.Stop(s); else Swarm.Start(s, cfg, gpus, null);
+      Show(page, true); }, 100);
+    if (s.IsWindows && Swarm.WindowsExe() == null)
+      Button(c, "Get the Windows build", 130, y, "", delegate { string k = BuildForPc(); GetWindowsLlama(k != string.Empty ? k : null); Show(page, true); }, 200);
+    c.Height = y + 48;
+    return c;
+  }
+
+  void Num(Control p, string label, int x, int y, int min, int max, int value, Action<int> set) {
+    Txt(p, label, x, y + 4, 70, 22, T.Text);
+    NumericUpDown n = new NumericUpDown { Left = x + 72, Top = y, Width = 100, Minimum = min, Maximum = max, Value = Math.Max(min, Math.Min(max, value)) };
+    n.ValueChanged += delegate { set((int)n.Value); settingsDirty = true; SaveSoon(); };
+    p.Controls.Add(n);
+  }
+
+  void Check(Control p, string text, int x, int y, bool value, Action<bool> set) {
+    CheckBox b = new CheckBox { Left = x, Top = y, Width = 300, Height = 24, Text = text, Checked = value, ForeColor = T.Text };
+    b.CheckedChanged += delegate { set(b.Checked); cfg.Save(); };
+    p.Controls.Add(b);
+  }
 }

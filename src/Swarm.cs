@@ -86,7 +86,7 @@ static class Swarm
         else
         {
             EnsureOpens(s, log);
-            string kind = s.Runtime == string.Empty || s.Runtime == gh.S("OtmJIQ==") ? Installed(s.Name).FirstOrDefault() : s.Runtime;
+            string kind = s.Runtime == gh.S("OtmJIQ==") ? Installed(s.Name).FirstOrDefault() : s.Runtime;
             if (kind == null) throw new Exception("no llama.cpp build in " + s.Name + ": install one first");
             // a Windows path as the distro mounts it
             string model = Regex.Replace(s.Model, @"^([A-Za-z]):\\", m => "/mnt/" + m.Groups[1].Value.ToLowerInvariant() + "/").Replace('\\', '/');
