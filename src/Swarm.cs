@@ -90,7 +90,8 @@ static class Swarm
             if (kind == null) throw new Exception("no llama.cpp build in " + s.Name + ": install one first");
             // a Windows path as the distro mounts it
             string model = Regex.Replace(s.Model, @"^([A-Za-z]):\\", m => "/mnt/" + m.Groups[1].Value.ToLowerInvariant() + "/").Replace('\\', '/');
-            si = new ProcessStartInfo(Wsl.Exe, "-d " + Wsl.Arg(s.Name) + " -u root -- bash -c \"" + string.Join(" ", env.Select(e => e + "=" + vis))
+            // -e: bash gets the line as one argument, quotes kept; killing wsl.exe ends the server
+            si = new ProcessStartInfo(Wsl.Exe, "-d " + Wsl.Arg(s.Name) + " -u root -e bash -c \"" + string.Join(" ", env.Select(e => e + "=" + vis))
                 + " exec ~/.stalls/" + kind + "/llama-server" + (model != string.Empty ? " -m '" + model.Replace("'", "'\\''") + "'" : string.Empty) + args + "\"");
         }
         si.UseShellExecute = false; si.CreateNoWindow = true;
