@@ -50,6 +50,22 @@ public class SwarmTests
     }
 
     [Test]
+    public void WindowsStallWithoutItsBuildFailsAndItsCardOffersToGetIt()
+    {
+        StallsConfig cfg;
+        StallsForm f = Form(out cfg);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Setup.Temp, "empty"));
+        Swarm.ForgetFlags();
+        Stall s = cfg.Get("win2", gh.S("LMWTKvCHMg=="));
+        Card c = Ui.Call(f, "SwarmCard", s, 800) as Card;
+        Assert.That(Ui.All(c).OfType<Button>().Any(b => b.Text == "Get the Windows build"), Is.True);
+        Click(c, "Start");
+        Ui.Pump(() => Swarm.Of(s).State != "starting");
+        Assert.That(Swarm.Of(s).State, Is.EqualTo("failed"));
+        Assert.That(Swarm.Of(s).Error, Does.Contain("Windows build"));
+    }
+
+    [Test]
     public void RouterCardStartOpensThePortAndStopClosesIt()
     {
         StallsConfig cfg;
