@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -63,6 +64,51 @@ public class SwarmTests
         Ui.Pump(() => Swarm.Of(s).State != "starting");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("failed"));
         Assert.That(Swarm.Of(s).Error, Does.Contain("Windows build"));
+    }
+
+    [Test]
+    public void DistroStallRunsItsFirstBuildOnItsSlicesAndStops()
+    {
+        StallsConfig cfg;
+        StallsForm f = Form(out cfg);
+        Assert.That(Wsl.InstallDistro("Ubuntu", "d1", Path.Combine(Setup.Temp, "vhd"), null).Ok, Is.True);
+        string dir = Path.Combine(Setup.Temp, "wsl", "d1", ".stalls", "cpu");
+        Directory.CreateDirectory(dir);
+        File.Copy(Path.Combine(Setup.Repo, "stubs", "llama-server"), Path.Combine(dir, "llama-server"));
+        Stall s = cfg.Get("d1", gh.S("LN+R"));
+        s.Port = 18302;
+        s.Slices["g1"] = 4096;
+        var gpus = new List<Gpu> { new Gpu { Key = "g0", TotalMiB = 8192 }, new Gpu { Key = "g1", TotalMiB = 8192 } };
+        var log = new List<string>();
+        Swarm.ForgetFlags();
+        Swarm.Start(s, cfg, gpus, l => { lock (log) log.Add(l); });
+        Ui.Pump(() => Swarm.Of(s).State != "starting");
+        Assert.That(Swarm.Of(s).State, Is.EqualTo("ready"), Swarm.Of(s).Error);
+        lock (log) Assert.That(log.Any(l => l.Contains("CUDA_VISIBLE_DEVICES=1 ") && l.Contains("cpu/llama-server") && l.Contains("-ngl 999 --tensor-split 4096")), Is.True);
+        Swarm.Stop(s);
+        Ui.Pump(() => !Opens(18302));
+    }
+
+    [Test]
+    public void StallWhoseDistroCannotOpenGoesThroughRemake()
+    {
+        StallsConfig cfg;
+        StallsForm f = Form(out cfg);
+        Wsl.InstallDistro("Ubuntu", "d2", Path.Combine(Setup.Temp, "vhd2"), null);
+        Directory.Delete(Path.Combine(Setup.Temp, "wsl", "d2"), true);   // it no longer opens
+        Stall s = cfg.Get("d2", gh.S("LN+R"));
+        // RemakeStall deletes it and installs it again; from a blanked source here, so that fails
+        Swarm.Start(s, cfg, null, null);
+        Ui.Pump(() => Swarm.Of(s).State != "starting");
+        Assert.That(Swarm.Of(s).State, Is.EqualTo("failed"));
+        Assert.That(Wsl.List().Any(d => d.Name == "d2"), Is.False);
+        // null from Remake: go on
+        var made = new List<string>();
+        Swarm.Remake = (n, l) => { made.Add(n); return null; };
+        Swarm.Start(s, cfg, null, null);
+        Ui.Pump(() => Swarm.Of(s).State != "starting");
+        Assert.That(made, Is.EqualTo(new[] { "d2" }));
+        Assert.That(Swarm.Of(s).Error, Does.StartWith("no llama.cpp build"));
     }
 
     [Test]
