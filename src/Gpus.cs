@@ -19,7 +19,25 @@ static class Gpus
 static class VirtState
 {
     public class State { public bool? VmpOn; public bool HypervisorRunning; }
-    public static State Check() { throw new NotImplementedException(); }
+    // Read through WMI: whether the Virtual Machine Platform feature is on
+    // (null when that can't be read) and whether a hypervisor runs.
+    public static State Check()
+    {
+        State s = new State();
+        try
+        {
+            foreach (var o in new System.Management.ManagementObjectSearcher("SELECT InstallState FROM Win32_OptionalFeature WHERE Name='VirtualMachinePlatform'").Get())
+                s.VmpOn = Convert.ToUInt32(o["InstallState"]) == 1;
+        }
+        catch { }
+        try
+        {
+            foreach (var o in new System.Management.ManagementObjectSearcher("SELECT HypervisorPresent FROM Win32_ComputerSystem").Get())
+                s.HypervisorRunning = o["HypervisorPresent"] is bool b && b;
+        }
+        catch { }
+        return s;
+    }
 }
 
 // MEMORYSTATUSEX, for GlobalMemoryStatusEx.
