@@ -203,7 +203,7 @@ class VirtFixForm : Form
             + "1. Restart this PC and open its firmware setup (usually Del, F2 or F10 while it starts).\n"
             + "2. Turn on Intel Virtualization Technology (VT-x) or AMD SVM Mode, often under CPU or Advanced.\n"
             + "3. Save, let Windows start, and install a stall again.";
-        if (cfg.VirtFixPending && !cfg.RestartedSinceVirtFix())
+        if (cfg.FeaturesChangedAt > StallsConfig.Booted)
             text += "\n\nWindows features were just turned on: restart this PC first, they only work after a restart.";
         Controls.Add(new Label { Left = 14, Top = 14, Width = 532, Height = 260, Text = text, UseMnemonic = false });
         Button again = new Button { Text = "Install again", Left = 326, Top = 290, Width = 120 },

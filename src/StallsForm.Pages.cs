@@ -84,6 +84,7 @@ internal partial class StallsForm : Form
         {
             Txt(c, rows[i][1], 18, 52 + i * 32, 160, 22, T.Text);
             TextBox t = new TextBox { Left = 180, Top = 50 + i * 32, Width = 120, Text = wc.Get("wsl2", rows[i][0]) };
+            t.TextChanged += delegate { settingsDirty = true; };
             c.Controls.Add(t);
             boxes.Add(t);
             Txt(c, rows[i][2], 312, 52 + i * 32, W - 330, 22, T.Muted);

@@ -69,7 +69,9 @@ static class Ui
             Button close = All(f).OfType<Button>().FirstOrDefault(b => b.Text == "Close");
             if (f is OpForm ? close != null && close.Enabled : f.GetType().Name.Contains("MessageBox"))
             {
-                Said.Add(TextOf(f));
+                // Mono's MessageBox draws its text itself: read it from its field
+                FieldInfo m = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                Said.Add(TextOf(f) + (m != null ? "\n" + m.GetValue(f) : string.Empty));
                 f.Close();
             }
         }
