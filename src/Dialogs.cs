@@ -198,16 +198,16 @@ class VirtFixForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterParent;
-        ClientSize = new Size(560, 330);
+        ClientSize = new Size(560, 250);
         string text = why + "\n\nTo switch it on:\n"
             + "1. Restart this PC and open its firmware setup (usually Del, F2 or F10 while it starts).\n"
             + "2. Turn on Intel Virtualization Technology (VT-x) or AMD SVM Mode, often under CPU or Advanced.\n"
             + "3. Save, let Windows start, and install a stall again.";
         if (cfg.FeaturesChangedAt > StallsConfig.Booted)
             text += "\n\nWindows features were just turned on: restart this PC first, they only work after a restart.";
-        Controls.Add(new Label { Left = 14, Top = 14, Width = 532, Height = 260, Text = text, UseMnemonic = false });
-        Button again = new Button { Text = "Install again", Left = 326, Top = 290, Width = 120 },
-            close = new Button { Text = "Close", Left = 456, Top = 290, Width = 90, DialogResult = DialogResult.Cancel };
+        Controls.Add(new Label { Left = 14, Top = 14, Width = 532, Height = 180, Text = text, UseMnemonic = false });
+        Button again = new Button { Text = "Install again", Left = 326, Top = 210, Width = 120 },
+            close = new Button { Text = "Close", Left = 456, Top = 210, Width = 90, DialogResult = DialogResult.Cancel };
         again.Click += delegate { MakeInstall = true; Close(); };
         Controls.Add(again);
         Controls.Add(close);
