@@ -82,14 +82,14 @@ internal partial class StallsForm : Form
         string[][] rows = { new[] { "memory", "Memory (e.g. 8GB)", mem }, new[] { "processors", "Processors", string.Empty }, new[] { "swap", "Swap (e.g. 4GB)", string.Empty } };
         for (int i = 0; i < rows.Length; i++)
         {
-            Txt(c, rows[i][1], 18, 52 + i * 32, 160, 22, T.Text);
-            TextBox t = new TextBox { Left = 180, Top = 50 + i * 32, Width = 120, Text = wc.Get("wsl2", rows[i][0]) };
+            Txt(c, rows[i][1], 18, 58 + i * 32, 160, 22, T.Text);
+            TextBox t = new TextBox { Left = 180, Top = 56 + i * 32, Width = 120, Text = wc.Get("wsl2", rows[i][0]) };
             t.TextChanged += delegate { settingsDirty = true; };
             c.Controls.Add(t);
             boxes.Add(t);
-            Txt(c, rows[i][2], 312, 52 + i * 32, W - 330, 22, T.Muted);
+            Txt(c, rows[i][2], 312, 58 + i * 32, W - 330, 22, T.Muted);
         }
-        Button(c, "Save", 18, 150, gh.S("K96UI/6COA=="), delegate
+        Button(c, "Save", 18, 156, gh.S("K96UI/6COA=="), delegate
         {
             for (int i = 0; i < rows.Length; i++) wc.Set("wsl2", rows[i][0], boxes[i].Text.Trim());
             try
