@@ -23,7 +23,7 @@ internal partial class StallsForm : Form
         Card gc = AddCard("GPUs", 0, y, W, 60 + Math.Max(1, gpus.Count) * 24);
         if (gpus.Count == 0) Txt(gc, "No GPU found", 18, 48, W - 36, 22, T.Muted);
         for (int i = 0; i < gpus.Count; i++)
-            Txt(gc, gpus[i].Vendor + " " + gpus[i].Name + ", " + T.Gb(gpus[i].TotalGB), 18, 48 + i * 24, W - 36, 22, T.Text);
+            Txt(gc, gpus[i].Name + ", " + T.Gb(gpus[i].TotalGB), 18, 48 + i * 24, W - 36, 22, T.Text);
         y += gc.Height + 16;
         Card lc = AddCard("Licence", 0, y, W, 90);
         Txt(lc, licensed ? "Licensed" : "Free version: " + licWhy, 18, 48, W - 36, 22, licensed ? T.Text : T.Muted);

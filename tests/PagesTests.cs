@@ -7,17 +7,14 @@ using NUnit.Framework;
 
 public class PagesTests
 {
-    static StallsForm Form()
+    // The main window over the wsl.exe stand-in with these distros, the first one running.
+    static StallsForm Open(params string[] distros)
     {
         Setup.Fresh();
-        Ui.Answering();
-        StallsForm f = new StallsForm(null);
-        f.GetType().GetField("info", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-            .SetValue(f, new Wsl.Info { Installed = true, StoreWsl = true, WslVersion = "2.3.26.0" });
-        Ui.Get<List<Wsl.Distro>>(f, "distros").AddRange(new[] {
-            new Wsl.Distro { Name = "Ubuntu", State = "Running", Running = true, Default = true, Version = 2, BasePath = "/d/Ubuntu" },
-            new Wsl.Distro { Name = "Debian", State = "Stopped", Version = 2, BasePath = "/d/Debian" } });
-        Ui.Get<List<Gpu>>(f, "gpus").Add(new Gpu { Vendor = "NVIDIA", Name = "RTX 4090", TotalMiB = 24576 });
+        foreach (string n in distros) Assert.That(Wsl.InstallDistro("Debian", n, Path.Combine(Setup.Temp, "d", n), null).Ok, Is.True);
+        if (distros.Length > 0) Wsl.Start(distros[0]);
+        StallsForm f = Ui.Open();
+        Ui.Get<StallsConfig>(f, "cfg").InstallDir = Path.Combine(Setup.Temp, "d");
         return f;
     }
 
@@ -35,22 +32,28 @@ public class PagesTests
     [Test]
     public void OverviewAndInstallsShowTheDistros()
     {
-        StallsForm f = Form();
+        StallsForm f = Open("a", "b");
         string o = Page(f, LN.S("NNqYPOmZJOU="));
-        Assert.That(o, Does.Contain("version 2.3.26.0").And.Contain("2 installed, 1 running").And.Contain("RTX 4090, 24 GB").And.Contain("Free version"));
+        Assert.That(o, Does.Contain("version " + Ui.Get<Wsl.Info>(f, "info").WslVersion).And.Contain("2 installed, 1 running")
+            .And.Contain("NVIDIA GeForce RTX 4090, 24 GB").And.Contain("Free version"));
         string i = Page(f, LN.S("MsKOOv6cLeE="));
-        Assert.That(i, Does.Contain("Ubuntu\nRunning, WSL 2, default\n/d/Ubuntu").And.Contain("Debian\nStopped, WSL 2\n/d/Debian"));
-        Assert.That(Ui.All(Ui.Get<Panel>(f, "body")).OfType<Button>().Select(b => b.Text), Is.EqualTo(new[] { "Stop", "Terminal", "More...", "Start", "Terminal", "More..." }));
+        // (the folder comes from Windows' registry, which the wsl.exe stand-in doesn't fill)
+        Assert.That(i, Does.Contain("a\nRunning, WSL 2, default\n").And.Contain("b\nStopped, WSL 2\n"));
+        Panel body = Ui.Get<Panel>(f, "body");
+        Assert.That(Ui.All(body).OfType<Button>().Select(b => b.Text), Is.EqualTo(new[] { "Stop", "Terminal", "More...", "Start", "Terminal", "More..." }));
+        Click(body, "Stop");
+        Ui.Pump(() => Ui.TextOf(body).Contains("a\nStopped"));
+        Assert.That(Wsl.KeptOn("a"), Is.False);
         Ui.Get<Wsl.Info>(f, "info").Installed = false;
         Page(f, LN.S("MsKOOv6cLeE="));
-        Assert.That(Ui.All(Ui.Get<Panel>(f, "body")).OfType<Button>().Single().Text, Is.EqualTo("Install WSL"));
-        f.Dispose();
+        Assert.That(Ui.All(body).OfType<Button>().Single().Text, Is.EqualTo("Install WSL"));
+        f.Close();
     }
 
     [Test]
     public void SettingsShowWhatWslConfigReadsAndSaveSaysWhyItFailed()
     {
-        StallsForm f = Form();
+        StallsForm f = Open();
         WslConfig.FilePath = Path.Combine(Setup.Temp, ".wslconfig");
         File.WriteAllText(WslConfig.FilePath, "[wsl2]\nmemory=8GB\n");
         Page(f, LN.S("KMmJOvaeJuE="));
@@ -62,41 +65,48 @@ public class PagesTests
         Click(body, "Save");
         // and its Save fails (its temporary file's suffix is blanked)
         Assert.That(Ui.Said.Last(), Does.Contain("Could not save " + WslConfig.FilePath + ": "));
-        f.Dispose();
+        f.Close();
     }
 
     [Test]
     public void ActivationIsRefusedAndTheLicenceStaysOff()
     {
-        StallsForm f = Form();
+        StallsForm f = Open();
         Page(f, LN.S("N8WeK/GDJA=="));
         Ui.All(Ui.Get<Panel>(f, "body")).OfType<TextBox>().Single().Text = "AAAA-BBBB-CCCC";
         Click(Ui.Get<Panel>(f, "body"), "Activate");
         Assert.That(Ui.Said.Last(), Does.Contain("Not activated: the key could not be checked"));
         Assert.That(Ui.Get<bool>(f, "licensed"), Is.False);
         Assert.That(Ui.TextOf(Ui.Get<Panel>(f, "body")), Does.Contain("Free version"));
-        f.Dispose();
+        f.Close();
     }
 
     [Test]
     public void NewInstallRefusesATakenOrUnsafeName()
     {
-        Ui.Answering();
-        var f = new NewInstallForm(new List<string> { "Ubuntu" }, new List<string[]> { new[] { "Debian", "Debian GNU/Linux" } },
-            new List<Gpu>(), Path.Combine(Setup.Temp, "installs"), "pool");
-        f.Show();
-        TextBox name = Ui.Get<TextBox>(f, "tName");
-        foreach (string bad in new[] { "ubuntu", "a b", "" })
+        StallsForm f = Open("a");
+        int n = Ui.Said.Count;
+        NewInstallForm d = null;
+        Ui.Answers.Enqueue(x =>
         {
-            name.Text = bad;
-            Click(f, "OK");
-            Assert.That(f.DialogResult, Is.Not.EqualTo(DialogResult.OK), bad);
-        }
-        Assert.That(Ui.Said.Last(), Does.Contain("letters"));
-        name.Text = "Box1";
-        Click(f, "OK");
-        Assert.That(f.DialogResult, Is.EqualTo(DialogResult.OK));
-        Assert.That(new[] { f.Source, f.DistroName, f.Folder, f.Kind }, Is.EqualTo(new[] { "image", "Box1", Path.Combine(Setup.Temp, "installs", "Box1"), "" }));
-        f.Dispose();
+            if (!(x is NewInstallForm)) return false;
+            d = (NewInstallForm)x;
+            d.BeginInvoke(new Action(delegate
+            {
+                Ui.Get<ComboBox>(d, "source").SelectedIndex = 2;   // Debian, of the online list
+                foreach (string name in new[] { "A", "a b", "", "c" })
+                {
+                    Ui.Get<TextBox>(d, "tName").Text = name;
+                    Click(d, "OK");
+                }
+            }));
+            return true;
+        });
+        Ui.Call(f, "NewInstall", "");
+        Assert.That(Ui.Said.Skip(n).Take(3).Select(x => x.Contains("already exists") ? 1 : x.Contains("letters") ? 2 : 0), Is.EqualTo(new[] { 1, 2, 2 }));
+        Assert.That(new[] { d.Source, d.DistroName, d.Folder, d.Kind }, Is.EqualTo(new[] { "Debian", "c", Path.Combine(Setup.Temp, "d", "c"), "" }));
+        Assert.That(Wsl.List().Select(x => x.Name), Is.EqualTo(new[] { "a", "c" }));
+        Wsl.Stop("a");
+        f.Close();
     }
 }
