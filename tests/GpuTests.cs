@@ -90,8 +90,7 @@ public class GpuTests
     {
         Setup.Fresh();
         StallsForm f = Ui.Open();
-        List<Gpu> gpus = Ui.Get<List<Gpu>>(f, "gpus");
-        gpus.AddRange(Gpus.Find());
+        List<Gpu> gpus = Ui.Get<List<Gpu>>(f, "gpus");   // the first refresh found them
         StallsConfig cfg = Ui.Get<StallsConfig>(f, "cfg");
         Stall[] s = new[] { "w1", "w2", "w3" }.Select(n => cfg.Get(n, gh.S("LMWTKvCHMg=="))).ToArray();
         s[0].Slices[gpus[0].Key] = 1024;
