@@ -1,12 +1,12 @@
 #!/usr/bin/env python3
 # STAND-IN for GitHub's releases API and downloads, and for the node installer's
 # address. `releases.py PORT` serves on 127.0.0.1:PORT:
-#   /repos/ggml-org/llama.cpp/releases/latest   llama.cpp builds: zips holding a copy of
-#       stubs/llama-server (build/bin/llama-server for Linux, llama-server.exe for Windows)
+#   /repos/ggml-org/llama.cpp/releases/latest   llama.cpp builds: zips holding stubs/llama-server.cs
+#       built with mcs (llama-server.exe; for Linux in build/bin/ with a llama-server that runs it)
 #   /repos/microsoft/WSL/releases/latest        the WSL update MSI
 #   /dl/<asset>                                 each asset, built when asked for
 #   /node-install.sh                            the node installer (stubs/node-install.sh)
-import http.server, io, json, os, sys, zipfile
+import http.server, io, json, os, subprocess, sys, tempfile, zipfile
 HERE = os.path.dirname(os.path.realpath(__file__))
 BASE = 'http://127.0.0.1:%s' % sys.argv[1]
 TAG = 'b9999'
@@ -15,19 +15,27 @@ LL = ['llama-%s-bin-%s-x64.zip' % (TAG, k) for k in ('ubuntu', 'ubuntu-vulkan', 
 MSI = ['wsl.2.9.9.0.x64.msi', 'wsl.2.9.9.0.arm64.msi']
 
 
+def server():
+    exe = os.path.join(tempfile.gettempdir(), 'stalls-llama-server-%d.exe' % os.getpid())
+    if not os.path.exists(exe):
+        subprocess.run(['mcs', '-r:System.Web.Extensions', '-out:' + exe, os.path.join(HERE, 'llama-server.cs')], check=True, stdout=subprocess.DEVNULL)
+    return open(exe, 'rb').read()
+
+
 def asset(n):
     if n in MSI:
         return b'\xd0\xcf\x11\xe0\xa1\xb1\x1a\xe1 WSL update package stand-in ' + n.encode()
-    b, srv = io.BytesIO(), open(os.path.join(HERE, 'llama-server'), 'rb').read()
+    b = io.BytesIO()
     with zipfile.ZipFile(b, 'w') as z:
         if n.startswith('cudart'):
             z.writestr('cudart64_12.dll', 'CUDA runtime stand-in')
         elif '-win-' in n:
-            z.writestr('llama-server.exe', srv)
+            z.writestr('llama-server.exe', server())
         else:
+            z.writestr('build/bin/llama-server.exe', server())
             i = zipfile.ZipInfo('build/bin/llama-server')
             i.external_attr = 0o755 << 16
-            z.writestr(i, srv)
+            z.writestr(i, '#!/bin/sh\nexec mono "$(dirname "$0")/llama-server.exe" "$@"\n')
     return b.getvalue()
 
 

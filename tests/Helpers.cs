@@ -12,6 +12,7 @@ using NUnit.Framework;
 public class Setup
 {
     public static string Repo, Temp;
+    static System.Diagnostics.Process releases;
 
     [OneTimeSetUp]
     public void Before()
@@ -25,9 +26,21 @@ public class Setup
         Fresh();
     }
 
+    // The releases stand-in, started once, with Wsl pointed at it.
+    public static void Releases()
+    {
+        if (releases == null)
+        {
+            releases = System.Diagnostics.Process.Start("python3", Path.Combine(Repo, "stubs", "releases.py") + " 18101");
+            System.Threading.Thread.Sleep(1000);
+        }
+        Wsl.Api = "http://127.0.0.1:18101/repos/";
+    }
+
     [OneTimeTearDown]
     public void After()
     {
+        if (releases != null) releases.Kill();
         try { Directory.Delete(Temp, true); } catch { }
     }
 

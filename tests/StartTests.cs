@@ -13,7 +13,7 @@ public class StartTests
         Assert.That(Ui.Get<Panel>(f, "body").Controls.Count, Is.GreaterThan(0));
         Assert.That(Ui.Get<NotifyIcon>(f, "tray").Visible, Is.True);
         Assert.That(Ui.All(f).OfType<NavItem>().Count(), Is.EqualTo(6));
-        Ui.Call(f, "Quit");
+        f.Close();
         Assert.That(Ui.Get<NotifyIcon>(f, "tray").Visible, Is.False);
     }
 }

@@ -21,6 +21,7 @@ public class SwarmTests
     static StallsForm Form(out StallsConfig cfg)
     {
         Setup.Fresh();
+        Ui.Answering();
         StallsForm f = new StallsForm(null);
         cfg = Ui.Get<StallsConfig>(f, "cfg");
         return f;
@@ -31,12 +32,11 @@ public class SwarmTests
     {
         StallsConfig cfg;
         StallsForm f = Form(out cfg);
-        // where StallsForm.GetWindowsLlama puts the Windows build
-        string data = Path.Combine(Setup.Temp, "data");
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        string dir = Path.Combine(data, gh.S(""), gh.S("N8CcI/7dNvuNUOqhVA=="), "cpu");
-        Directory.CreateDirectory(dir);
-        File.Copy(Path.Combine(Setup.Repo, "stubs", "llama-server"), Path.Combine(dir, "llama-server.exe"), true);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Setup.Temp, "data"));
+        Setup.Releases();
+        // where StallsForm.GetWindowsLlama puts it; its kind choice rests on hidden strings
+        string error, dir = Directory.CreateDirectory(Path.Combine(Setup.Temp, "data", gh.S(""), gh.S("N8CcI/7dNvuNUOqhVA=="))).FullName;
+        Wsl.GetWindowsLlama(Wsl.WindowsBuilds(out error)["cpu"], dir, l => { });
         Swarm.ForgetFlags();
         Stall s = cfg.Get("win1", gh.S("LMWTKvCHMg=="));
         s.Port = 18301;
@@ -67,15 +67,15 @@ public class SwarmTests
     }
 
     [Test]
-    public void DistroStallRunsItsFirstBuildOnItsSlicesAndStops()
+    public void ModelStallSetUpRunsItsBuildOnItsSlicesAndStops()
     {
         StallsConfig cfg;
         StallsForm f = Form(out cfg);
         Assert.That(Wsl.InstallDistro("Ubuntu", "d1", Path.Combine(Setup.Temp, "vhd"), null).Ok, Is.True);
-        string dir = Path.Combine(Setup.Temp, "wsl", "d1", ".stalls", "cpu");
-        Directory.CreateDirectory(dir);
-        File.Copy(Path.Combine(Setup.Repo, "stubs", "llama-server"), Path.Combine(dir, "llama-server"));
+        Setup.Releases();
+        Assert.That(Ui.Call(f, "SetupModelStall", "d1", new List<string> { "cpu" }), Is.True, Ui.Said.LastOrDefault());
         Stall s = cfg.Get("d1", gh.S("LN+R"));
+        Assert.That(s.Runtime, Is.EqualTo("cpu"));
         s.Port = 18302;
         s.Slices["g1"] = 4096;
         var gpus = new List<Gpu> { new Gpu { Key = "g0", TotalMiB = 8192 }, new Gpu { Key = "g1", TotalMiB = 8192 } };

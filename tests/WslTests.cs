@@ -147,21 +147,15 @@ public class WslTests
         Assert.That(File.ReadAllText(log), Does.Contain("dism.exe /online /enable-feature"));
 
         File.WriteAllText(fail, "WSL 2 requires an update to its kernel component. For information please visit https://aka.ms/wsl2kernel\nError code: Wsl/Service/RegisterDistro/0x800701bc");
-        Process p = Process.Start("python3", Path.Combine(Setup.Repo, "stubs", "releases.py") + " 18101");
-        try
-        {
-            System.Threading.Thread.Sleep(1000);
-            Wsl.Api = "http://127.0.0.1:18101/repos/";
-            Wsl.Image = fail;
-            Fill("image", "n");
-            Ui.Said.Clear();
-            Ui.Call(f, "NewInstall", "");
-            Assert.That(File.ReadAllText(log), Does.Match("msiexec.exe /i .*wsl.2.9.9.0.x64.msi"));
-            // the kernel message, a hidden string
-            Assert.That(Ui.Said, Has.Some.Contains("evuuAr+DNfuPWKW1"));
-            Assert.That(Names(), Is.Empty);
-        }
-        finally { p.Kill(); }
+        Setup.Releases();
+        Wsl.Image = fail;
+        Fill("image", "n");
+        Ui.Said.Clear();
+        Ui.Call(f, "NewInstall", "");
+        Assert.That(File.ReadAllText(log), Does.Match("msiexec.exe /i .*wsl.2.9.9.0.x64.msi"));
+        // the kernel message, a hidden string
+        Assert.That(Ui.Said, Has.Some.Contains("evuuAr+DNfuPWKW1"));
+        Assert.That(Names(), Is.Empty);
         f.Close();
     }
 }
