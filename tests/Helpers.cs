@@ -44,14 +44,15 @@ public class Setup
         try { Directory.Delete(Temp, true); } catch { }
     }
 
-    // A new empty machine: no distros, no settings.
-    public static void Fresh()
+    // A new machine with these distros and no settings.
+    public static void Fresh(params string[] distros)
     {
         string wsl = Path.Combine(Temp, "wsl");
         if (Directory.Exists(wsl)) Directory.Delete(wsl, true);
         Environment.SetEnvironmentVariable("STALLS_WSL_HOME", wsl);
         StallsConfig.FilePath = Path.Combine(Temp, "settings.json");
         File.Delete(StallsConfig.FilePath);
+        foreach (string n in distros) Assert.That(Wsl.InstallDistro("Debian", n, Path.Combine(Temp, "d", n), null).Ok, Is.True);
     }
 }
 
@@ -124,11 +125,28 @@ static class Ui
         return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
     }
 
-    // The main window as Program starts it, shown, with its first refresh done.
+    // A text typed into a dialog's box, then its button clicked.
+    public static bool Answer(Form f, string text, string button)
+    {
+        TextBox t = All(f).OfType<TextBox>().FirstOrDefault();
+        Button b = All(f).OfType<Button>().FirstOrDefault(x => x.Text == button);
+        if (t == null || b == null) return false;
+        t.Text = text;
+        b.PerformClick();
+        return true;
+    }
+
+    public static void Click(Control c, string text)
+    {
+        Call(All(c).OfType<Button>().First(b => b.Text == text), "OnClick", EventArgs.Empty);
+    }
+
+    // The main window as Program starts it, shown, with its first refresh done; new installs go into this run's folder.
     public static StallsForm Open(string page = null)
     {
         Answering();
         StallsForm f = new StallsForm(page);
+        Get<StallsConfig>(f, "cfg").InstallDir = Path.Combine(Setup.Temp, "d");
         f.Show();
         Pump(() => !Get<bool>(f, "refreshing") && Get<Wsl.Info>(f, "info").Installed);
         Application.DoEvents();

@@ -7,32 +7,18 @@ using NUnit.Framework;
 
 public class PagesTests
 {
-    // The main window over the wsl.exe stand-in with these distros, the first one running.
-    static StallsForm Open(params string[] distros)
-    {
-        Setup.Fresh();
-        foreach (string n in distros) Assert.That(Wsl.InstallDistro("Debian", n, Path.Combine(Setup.Temp, "d", n), null).Ok, Is.True);
-        if (distros.Length > 0) Wsl.Start(distros[0]);
-        StallsForm f = Ui.Open();
-        Ui.Get<StallsConfig>(f, "cfg").InstallDir = Path.Combine(Setup.Temp, "d");
-        return f;
-    }
-
     static string Page(StallsForm f, string tag)
     {
         Ui.Call(f, "Show", tag);
         return Ui.TextOf(Ui.Get<Panel>(f, "body"));
     }
 
-    static void Click(Control c, string text)
-    {
-        Ui.Call(Ui.All(c).OfType<Button>().First(b => b.Text == text), "OnClick", EventArgs.Empty);
-    }
-
     [Test]
     public void OverviewAndInstallsShowTheDistros()
     {
-        StallsForm f = Open("a", "b");
+        Setup.Fresh("a", "b");
+        Wsl.Start("a");
+        StallsForm f = Ui.Open();
         string o = Page(f, LN.S("NNqYPOmZJOU="));
         Assert.That(o, Does.Contain("version " + Ui.Get<Wsl.Info>(f, "info").WslVersion).And.Contain("2 installed, 1 running")
             .And.Contain("NVIDIA GeForce RTX 4090, 24 GB").And.Contain("Free version"));
@@ -41,7 +27,7 @@ public class PagesTests
         Assert.That(i, Does.Contain("a\nRunning, WSL 2, default\n").And.Contain("b\nStopped, WSL 2\n"));
         Panel body = Ui.Get<Panel>(f, "body");
         Assert.That(Ui.All(body).OfType<Button>().Select(b => b.Text), Is.EqualTo(new[] { "Stop", "Terminal", "More...", "Start", "Terminal", "More..." }));
-        Click(body, "Stop");
+        Ui.Click(body, "Stop");
         Ui.Pump(() => Ui.TextOf(body).Contains("a\nStopped"));
         Assert.That(Wsl.KeptOn("a"), Is.False);
         Ui.Get<Wsl.Info>(f, "info").Installed = false;
@@ -53,7 +39,8 @@ public class PagesTests
     [Test]
     public void SettingsShowWhatWslConfigReadsAndSaveSaysWhyItFailed()
     {
-        StallsForm f = Open();
+        Setup.Fresh();
+        StallsForm f = Ui.Open();
         WslConfig.FilePath = Path.Combine(Setup.Temp, ".wslconfig");
         File.WriteAllText(WslConfig.FilePath, "[wsl2]\nmemory=8GB\n");
         Page(f, LN.S("KMmJOvaeJuE="));
@@ -62,7 +49,7 @@ public class PagesTests
         // WslConfig's patterns are blanked hidden strings here: it reads the default
         Assert.That(mem.Text, Is.EqualTo(WslConfig.Load().Get("wsl2", "memory")));
         mem.Text = "6GB";
-        Click(body, "Save");
+        Ui.Click(body, "Save");
         // and its Save fails (its temporary file's suffix is blanked)
         Assert.That(Ui.Said.Last(), Does.Contain("Could not save " + WslConfig.FilePath + ": "));
         f.Close();
@@ -71,10 +58,11 @@ public class PagesTests
     [Test]
     public void ActivationIsRefusedAndTheLicenceStaysOff()
     {
-        StallsForm f = Open();
+        Setup.Fresh();
+        StallsForm f = Ui.Open();
         Page(f, LN.S("N8WeK/GDJA=="));
         Ui.All(Ui.Get<Panel>(f, "body")).OfType<TextBox>().Single().Text = "AAAA-BBBB-CCCC";
-        Click(Ui.Get<Panel>(f, "body"), "Activate");
+        Ui.Click(Ui.Get<Panel>(f, "body"), "Activate");
         Assert.That(Ui.Said.Last(), Does.Contain("Not activated: the key could not be checked"));
         Assert.That(Ui.Get<bool>(f, "licensed"), Is.False);
         Assert.That(Ui.TextOf(Ui.Get<Panel>(f, "body")), Does.Contain("Free version"));
@@ -84,7 +72,9 @@ public class PagesTests
     [Test]
     public void NewInstallRefusesATakenOrUnsafeName()
     {
-        StallsForm f = Open("a");
+        Setup.Fresh("a");
+        Wsl.Start("a");
+        StallsForm f = Ui.Open();
         int n = Ui.Said.Count;
         NewInstallForm d = null;
         Ui.Answers.Enqueue(x =>
@@ -97,7 +87,7 @@ public class PagesTests
                 foreach (string name in new[] { "A", "a b", "", "c" })
                 {
                     Ui.Get<TextBox>(d, "tName").Text = name;
-                    Click(d, "OK");
+                    Ui.Click(d, "OK");
                 }
             }));
             return true;

@@ -71,20 +71,10 @@ public class ShellTests
     public void AskGivesTheTextOrNullOnCancel()
     {
         Ui.Answering();
-        Ui.Answers.Enqueue(f => Answer(f, "typed", "OK"));
+        Ui.Answers.Enqueue(f => Ui.Answer(f, "typed", "OK"));
         Assert.That(Ask.Text(null, "t", "p", "x"), Is.EqualTo("typed"));
-        Ui.Answers.Enqueue(f => Answer(f, "typed", "Cancel"));
+        Ui.Answers.Enqueue(f => Ui.Answer(f, "typed", "Cancel"));
         Assert.That(Ask.Text(null, "t", "p", "x"), Is.Null);
-    }
-
-    public static bool Answer(Form f, string text, string button)
-    {
-        TextBox t = Ui.All(f).OfType<TextBox>().FirstOrDefault();
-        Button b = Ui.All(f).OfType<Button>().FirstOrDefault(x => x.Text == button);
-        if (t == null || b == null) return false;
-        t.Text = text;
-        b.PerformClick();
-        return true;
     }
 
     [Test]

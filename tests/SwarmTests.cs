@@ -13,11 +13,6 @@ public class SwarmTests
         try { using (new TcpClient("127.0.0.1", port)) return true; } catch { return false; }
     }
 
-    static void Click(Control card, string text)
-    {
-        Ui.Call(Ui.All(card).OfType<Button>().First(b => b.Text == text), "OnClick", EventArgs.Empty);
-    }
-
     static StallsForm Form(out StallsConfig cfg)
     {
         Setup.Fresh();
@@ -40,11 +35,11 @@ public class SwarmTests
         Swarm.ForgetFlags();
         Stall s = cfg.Get("win1", gh.S("LMWTKvCHMg=="));
         s.Port = 18301;
-        Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Start");
+        Ui.Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Start");
         Ui.Pump(() => Swarm.Of(s).State != "starting");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("ready"), Swarm.Of(s).Error);
         Assert.That(Swarm.Running(), Does.Contain(s));
-        Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Stop");
+        Ui.Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Stop");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("stopped"));
         Ui.Pump(() => !Opens(18301));
         Assert.That(Swarm.Running(), Does.Not.Contain(s));
@@ -60,7 +55,7 @@ public class SwarmTests
         Stall s = cfg.Get("win2", gh.S("LMWTKvCHMg=="));
         Card c = Ui.Call(f, "SwarmCard", s, 800) as Card;
         Assert.That(Ui.All(c).OfType<Button>().Any(b => b.Text == "Get the Windows build"), Is.True);
-        Click(c, "Start");
+        Ui.Click(c, "Start");
         Ui.Pump(() => Swarm.Of(s).State != "starting");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("failed"));
         Assert.That(Swarm.Of(s).Error, Does.Contain("Windows build"));
@@ -117,9 +112,9 @@ public class SwarmTests
         StallsConfig cfg;
         StallsForm f = Form(out cfg);
         cfg.Router.Port = 18310;
-        Click(Ui.Call(f, "RouterCard", 800) as Card, "Start the router");
+        Ui.Click(Ui.Call(f, "RouterCard", 800) as Card, "Start the router");
         Assert.That(Router.Running && Opens(18310), Is.True, Router.Problem);
-        Click(Ui.Call(f, "RouterCard", 800) as Card, "Stop the router");
+        Ui.Click(Ui.Call(f, "RouterCard", 800) as Card, "Stop the router");
         Assert.That(Router.Running || Opens(18310), Is.False);
     }
 }

@@ -10,8 +10,7 @@ public class WslTests
 {
     static string In(string n) { return Path.Combine(Setup.Temp, "d", n); }
     static List<Wsl.Distro> Ds(StallsForm f) { return Ui.Get<List<Wsl.Distro>>(f, "distros"); }
-    static void Install(string n) { Assert.That(Wsl.InstallDistro("Debian", n, In(n), null).Ok, Is.True); }
-    static void Type(string text) { Ui.Answers.Enqueue(f => ShellTests.Answer(f, text, "OK")); }
+    static void Type(string text) { Ui.Answers.Enqueue(f => Ui.Answer(f, text, "OK")); }
     static string[] Names() { return Wsl.List().Select(d => d.Name).ToArray(); }
 
     // Answers a Save or Open file dialog with this file.
@@ -28,20 +27,10 @@ public class WslTests
         });
     }
 
-    static StallsForm Open(params string[] distros)
-    {
-        Setup.Fresh();
-        foreach (string n in distros) Install(n);
-        StallsForm f = Ui.Open();
-        Ui.Get<StallsConfig>(f, "cfg").InstallDir = In("");
-        return f;
-    }
-
     [Test]
     public void ListShowsEachDistroInItsState()
     {
-        Setup.Fresh();
-        Install("a");
+        Setup.Fresh("a");
         Wsl.Run("--import b " + In("b") + " /dev/null --version 1", 30000, null, null);
         Wsl.Start("a");
         StallsForm f = Ui.Open();
@@ -55,7 +44,8 @@ public class WslTests
     [Test]
     public void StartKeepsADistroOnAndStopEndsIt()
     {
-        StallsForm f = Open("a");
+        Setup.Fresh("a");
+        StallsForm f = Ui.Open();
         Ui.Call(f, "StartDistro", "a");
         Assert.That(Wsl.KeptOn("a"), Is.True);
         Ui.Pump(() => Ds(f)[0].Running);
@@ -67,7 +57,8 @@ public class WslTests
     [Test]
     public void BackupAndImportItBack()
     {
-        StallsForm f = Open("a");
+        Setup.Fresh("a");
+        StallsForm f = Ui.Open();
         Wsl.Root("a", "echo kept > ~/f", null, 30000);
         string tar = Path.Combine(Setup.Temp, "a.tar");
         Pick(tar);
@@ -83,7 +74,8 @@ public class WslTests
     [Test]
     public void RenameTakesOnlyASafeNewName()
     {
-        StallsForm f = Open("a");
+        Setup.Fresh("a");
+        StallsForm f = Ui.Open();
         Wsl.Root("a", "echo kept > ~/f", null, 30000);
         Type("c");
         Ui.Call(f, "Rename", "a");
@@ -102,7 +94,8 @@ public class WslTests
     [Test]
     public void DeleteUnregistersTheDistro()
     {
-        StallsForm f = Open("a", "b");
+        Setup.Fresh("a", "b");
+        StallsForm f = Ui.Open();
         Type("a");
         Ui.Call(f, "Delete", "a");
         Assert.That(Names(), Is.EqualTo(new[] { "b" }));
@@ -125,7 +118,8 @@ public class WslTests
     [Test]
     public void InstallFromTheOnlineList()
     {
-        StallsForm f = Open();
+        Setup.Fresh();
+        StallsForm f = Ui.Open();
         Fill("Ubuntu-24.04", "n");
         Ui.Call(f, "NewInstall", "");
         Assert.That(Ui.Get<List<string[]>>(f, "online").Select(x => x[1]), Has.Member("Ubuntu 24.04 LTS"));
@@ -137,7 +131,8 @@ public class WslTests
     [Test]
     public void AnInstallThatNeedsFeaturesOrAKernelGetsThem()
     {
-        StallsForm f = Open();
+        Setup.Fresh();
+        StallsForm f = Ui.Open();
         string log = Path.Combine(Setup.Temp, "stubs.log"), fail = Path.Combine(Environment.GetEnvironmentVariable("STALLS_WSL_HOME"), ".fail");
         File.Delete(log);
         File.WriteAllText(fail, "WSL2 is not supported with your current machine configuration.\nPlease enable the \"Virtual Machine Platform\" optional component and ensure virtualization is enabled in the BIOS.\nError code: Wsl/Service/RegisterDistro/CreateVm/HCS/HCS_E_HYPERV_NOT_INSTALLED");
