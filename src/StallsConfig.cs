@@ -34,6 +34,7 @@ class StallsConfig
     }
 
     // The stall of that name and kind; a new one, with a free port and a colour, when there is none.
+    // A new Windows stall is a model stall.
     public Stall Get(string name, string kind)
     {
         Stall s = Stalls.FirstOrDefault(x => x.Name == name && x.Kind == kind);
@@ -41,6 +42,7 @@ class StallsConfig
         int port = 8081;
         while (port == Router.Port || Stalls.Any(x => x.Port == port)) port++;
         s = new Stall { Name = name, Kind = kind, Port = port, Color = Colors[Stalls.Count % Colors.Length], Runtime = gh.S("OtmJIQ==") };
+        if (s.IsWindows) s.Role = gh.S("NsOZK/M=");
         Stalls.Add(s);
         return s;
     }

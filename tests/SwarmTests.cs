@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -33,13 +34,21 @@ public class SwarmTests
         string error, dir = Directory.CreateDirectory(Path.Combine(Setup.Temp, "data", gh.S(""), gh.S("N8CcI/7dNvuNUOqhVA=="))).FullName;
         Wsl.GetWindowsLlama(Wsl.WindowsBuilds(out error)["cpu"], dir, l => { });
         Swarm.ForgetFlags();
-        Stall s = cfg.Get("win1", gh.S("LMWTKvCHMg=="));
+        // the GPUs page's first action adds it; both pages are licensed, so the try begins behind that check
+        typeof(StallsForm).GetField("licensed", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(f, true);
+        Ui.Call(f, "Show", gh.S("PNyIPQ=="), true);
+        Ui.Call(Ui.Get<FlowLayoutPanel>(f, "actions").Controls[0], "OnClick", EventArgs.Empty);
+        Stall s = cfg.Stalls.Single(x => x.IsWindows);
         s.Port = 18301;
-        Ui.Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Start");
+        Func<Card> card = () => {
+            Ui.Call(f, "Show", gh.S("KNucPPI="), true);
+            return Ui.All(Ui.Get<Panel>(f, "body")).OfType<Card>().Single(c => c.Controls[0].Text == s.Name);
+        };
+        Ui.Click(card(), "Start");
         Ui.Pump(() => Swarm.Of(s).State != "starting");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("ready"), Swarm.Of(s).Error);
         Assert.That(Swarm.Running(), Does.Contain(s));
-        Ui.Click(Ui.Call(f, "SwarmCard", s, 800) as Card, "Stop");
+        Ui.Click(card(), "Stop");
         Assert.That(Swarm.Of(s).State, Is.EqualTo("stopped"));
         Ui.Pump(() => !Opens(18301));
         Assert.That(Swarm.Running(), Does.Not.Contain(s));
