@@ -12,6 +12,7 @@ using NUnit.Framework;
 public class Setup
 {
     public static string Repo, Temp;
+    static int machines;
     static System.Diagnostics.Process releases;
 
     [OneTimeSetUp]
@@ -44,12 +45,11 @@ public class Setup
         try { Directory.Delete(Temp, true); } catch { }
     }
 
-    // A new machine with these distros and no settings.
+    // A new machine with these distros and no settings; in a folder of its own, as an
+    // earlier test's window may still be running wsl.exe in the last one.
     public static void Fresh(params string[] distros)
     {
-        string wsl = Path.Combine(Temp, "wsl");
-        if (Directory.Exists(wsl)) Directory.Delete(wsl, true);
-        Environment.SetEnvironmentVariable("STALLS_WSL_HOME", wsl);
+        Environment.SetEnvironmentVariable("STALLS_WSL_HOME", Path.Combine(Temp, "wsl" + ++machines));
         StallsConfig.FilePath = Path.Combine(Temp, "settings.json");
         File.Delete(StallsConfig.FilePath);
         foreach (string n in distros) Assert.That(Wsl.InstallDistro("Debian", n, Path.Combine(Temp, "d", n), null).Ok, Is.True);

@@ -99,7 +99,7 @@ public class SwarmTests
         StallsConfig cfg;
         StallsForm f = Form(out cfg);
         Wsl.InstallDistro("Ubuntu", "d2", Path.Combine(Setup.Temp, "vhd2"), null);
-        Directory.Delete(Path.Combine(Setup.Temp, "wsl", "d2"), true);   // it no longer opens
+        Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("STALLS_WSL_HOME"), "d2"), true);   // it no longer opens
         Stall s = cfg.Get("d2", gh.S("LN+R"));
         // RemakeStall deletes it and installs it again; from a blanked source here, so that fails
         Swarm.Start(s, cfg, null, null);
