@@ -39,9 +39,9 @@ static class Os2
             using (Process p = Process.Start(si))
             {
                 Task<string> err = p.StandardError.ReadToEndAsync();
-                string o = p.StandardOutput.ReadToEnd();
-                p.WaitForExit(ms);
-                return o + err.Result;
+                Task<string> o = p.StandardOutput.ReadToEndAsync();
+                if (!p.WaitForExit(ms)) p.Kill();
+                return o.Result + err.Result;
             }
         }
         catch (Exception ex) { return ex.Message; }

@@ -32,6 +32,14 @@ public class GpuTests
         finally { Environment.SetEnvironmentVariable("STALLS_NVIDIA_GPUS", null); }
     }
 
+    [Test]
+    public void ARunThatOutlivesItsTimeoutIsStoppedWithWhatItSaid()
+    {
+        DateTime start = DateTime.Now;
+        Assert.That(Os2.Run("sh", "-c \"echo up; exec sleep 10\"", null, 500), Is.EqualTo("up\n"));
+        Assert.That(DateTime.Now - start, Is.LessThan(TimeSpan.FromSeconds(5)));
+    }
+
     // Stall a holds 0-4096 MiB of an 8192 MiB card, b the next 2048; 1 px is 10.24 MiB.
     static GpuBar Bar(bool editable, List<string> said)
     {
