@@ -111,6 +111,7 @@ internal partial class StallsForm : Form
 		Font = T.F(9.5f, false);
 		T.Set(cfg.Theme != LN.S("N8WaJus="));
 		BackColor = T.Bg;
+		ForeColor = T.Text;
 		try
 		{
 			Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);

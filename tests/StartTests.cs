@@ -16,4 +16,16 @@ public class StartTests
         f.Close();
         Assert.That(Ui.Get<NotifyIcon>(f, "tray").Visible, Is.False);
     }
+
+    [Test]
+    public void TheLightThemeGivesTheWindowItsTextColour()
+    {
+        Setup.Fresh();
+        StallsConfig c = StallsConfig.Load();
+        c.Theme = LN.S("N8WaJus=");
+        c.Save();
+        StallsForm f = Ui.Open();
+        try { Assert.That(f.ForeColor, Is.EqualTo(T.Text)); }
+        finally { f.Close(); T.Set(true); }
+    }
 }
