@@ -1,5 +1,6 @@
 internal class WslConfig {
     private readonly System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
+    private System.Exception loadError;
     public WslConfig() {
     }
     public static WslConfig Load() {
@@ -8,7 +9,8 @@ internal class WslConfig {
             if (System.IO.File.Exists(FilePath)) {
                 config.lines.AddRange(System.IO.File.ReadAllLines(FilePath));
             }
-        } catch {
+        } catch (System.Exception e) {
+            config.loadError = e;
         }
         return config;
     }
@@ -26,6 +28,9 @@ internal class WslConfig {
         }
     }
     public void Save() {
+        if (loadError != null) {
+            throw loadError;
+        }
         string tempPath = FilePath + gh.S("");
         System.IO.File.WriteAllText(tempPath, Text, new System.Text.UTF8Encoding(false));
         if (System.IO.File.Exists(FilePath)) {

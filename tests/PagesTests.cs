@@ -52,6 +52,12 @@ public class PagesTests
         Ui.Click(body, "Save");
         // and its Save fails (its temporary file's suffix is blanked)
         Assert.That(Ui.Said.Last(), Does.Contain("Could not save " + WslConfig.FilePath + ": "));
+        // a .wslconfig that could not be read is not saved over
+        File.WriteAllText(WslConfig.FilePath, "[wsl2]\nmemory=8GB\n");
+        using (new FileStream(WslConfig.FilePath, FileMode.Open, FileAccess.Read, FileShare.None)) Ui.Call(f, "Show", LN.S("KMmJOvaeJuE="), true);
+        Ui.Click(body, "Save");
+        Assert.That(Ui.Said.Last(), Does.Contain("Could not save " + WslConfig.FilePath + ": "));
+        Assert.That(File.ReadAllText(WslConfig.FilePath), Is.EqualTo("[wsl2]\nmemory=8GB\n"));
         f.Close();
     }
 
