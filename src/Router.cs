@@ -418,7 +418,7 @@ static Answer Fastest(List<Target> ts, Dictionary<string,object> req, Job job) {
             }
         }){ IsBackground=true }.Start();
     }
-    done.WaitOne(Cfg.Router.TimeoutSec*1000+5000);
+    done.WaitOne(Math.Max(30,Cfg.Router.TimeoutSec)*1000+5000);
     lock (k) return win;
 }
 

@@ -194,12 +194,12 @@ internal partial class StallsForm : Form
         if (conf != n) { MessageBox.Show(this, "The name did not match - nothing was deleted.", ""); return; }
         Stall st = cfg.Stalls.FirstOrDefault(x => x.Name == n && x.Kind == gh.S("LN+R"));
         if (st != null) Swarm.Stop(st);
-        OpForm.Show(this, gh.S("H8mRK+uVYQ==") + n, delegate(Action<string> log)
+        OpForm f = OpForm.Show(this, gh.S("H8mRK+uVYQ==") + n, delegate(Action<string> log)
         {
             Wsl.Result r = Wsl.Delete(n, log);
             return r.Ok ? n + gh.S("e9ucPb+UJP6GQOCyCQ==") : gh.S("eg==") + Wsl.Short(r.Out);
         });
-        if (st != null) { cfg.Stalls.Remove(st); cfg.Save(); }
+        if (st != null && f.Ok) { cfg.Stalls.Remove(st); cfg.Save(); }
         RefreshAll(true);
     }
 

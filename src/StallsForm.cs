@@ -494,8 +494,12 @@ internal partial class StallsForm : Form
 						Swarm.Start(item2, cfg, g2, null);
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
+					BeginInvoke((Delegate)new Action(delegate
+					{
+						MessageBox.Show(this, ex.Message, APP);
+					}));
 				}
 			})
 			{
