@@ -65,7 +65,7 @@ static class Gpus
     // A row per NVIDIA card: name, memory total, memory used (MiB).
     public static List<string[]> Nvidia()
     {
-        string o = Os2.Run("nvidia-smi", "--query-gpu=name,memory.total,memory.used --format=csv,noheader,nounits", null, 15000);
+        string o = Os.Run("nvidia-smi", "--query-gpu=name,memory.total,memory.used --format=csv,noheader,nounits", null, 15000);
         long v;
         return o.Split('\n').Select(l => l.Split(',').Select(x => x.Trim()).ToArray())
             .Where(r => r.Length == 3 && long.TryParse(r[1], out v) && long.TryParse(r[2], out v)).ToList();

@@ -25,7 +25,7 @@ class RouterSettings
     public List<RouterMember> Members = new List<RouterMember>();
 }
 
-static class Os2
+static class Os
 {
     // Runs a process and returns its output
     public static string Run(string exe, string args, string cwd, int ms)

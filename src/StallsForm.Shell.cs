@@ -111,14 +111,14 @@ internal partial class StallsForm : Form
         List<Stall> nodes = cfg.Stalls.Where(s => s.Role == "node" && distros.Any(d => d.Name == s.Name && (d.Running || Wsl.KeptOn(d.Name)))).ToList();
         new Thread(delegate()
         {
-            Os2.Run("netsh.exe", "advfirewall firewall delete rule name=\"" + FwRule + "\"", null, 30000);
-            Os2.Run("netsh.exe", "interface portproxy reset", null, 30000);
+            Os.Run("netsh.exe", "advfirewall firewall delete rule name=\"" + FwRule + "\"", null, 30000);
+            Os.Run("netsh.exe", "interface portproxy reset", null, 30000);
             if (nodes.Count == 0) return;
-            Os2.Run("netsh.exe", "advfirewall firewall add rule name=\"" + FwRule + "\" dir=in action=allow protocol=TCP localport=" + string.Join(",", nodes.Select(s => s.Port.ToString()).ToArray()), null, 30000);
+            Os.Run("netsh.exe", "advfirewall firewall add rule name=\"" + FwRule + "\" dir=in action=allow protocol=TCP localport=" + string.Join(",", nodes.Select(s => s.Port.ToString()).ToArray()), null, 30000);
             foreach (Stall s in nodes)
             {
                 string ip = Wsl.Run("-d " + Wsl.Arg(s.Name) + " -- hostname -I", 30000, null, null).Out.Trim().Split(' ')[0];
-                Os2.Run("netsh.exe", "interface portproxy add v4tov4 listenport=" + s.Port + " listenaddress=0.0.0.0 connectport=" + s.Port + " connectaddress=" + ip, null, 30000);
+                Os.Run("netsh.exe", "interface portproxy add v4tov4 listenport=" + s.Port + " listenaddress=0.0.0.0 connectport=" + s.Port + " connectaddress=" + ip, null, 30000);
             }
         }) { IsBackground = true }.Start();
     }

@@ -36,7 +36,7 @@ public class GpuTests
     public void ARunThatOutlivesItsTimeoutIsStoppedWithWhatItSaid()
     {
         DateTime start = DateTime.Now;
-        Assert.That(Os2.Run("sh", "-c \"echo up; exec sleep 10\"", null, 500), Is.EqualTo("up\n"));
+        Assert.That(Os.Run("sh", "-c \"echo up; exec sleep 10\"", null, 500), Is.EqualTo("up\n"));
         Assert.That(DateTime.Now - start, Is.LessThan(TimeSpan.FromSeconds(5)));
     }
 
