@@ -94,18 +94,18 @@ internal partial class StallsForm : Form
 
 	public StallsForm(string startPage)
 	{
-		Text = "WellaVel Stalls";
+		Text = APP;
 		StartPosition = FormStartPosition.CenterScreen;
-		Rectangle rectangle = Screen.PrimaryScreen.WorkingArea;
+		Rectangle area = Screen.PrimaryScreen.WorkingArea;
 		try
 		{
-			rectangle = Screen.FromPoint(Cursor.Position).WorkingArea;
+			area = Screen.FromPoint(Cursor.Position).WorkingArea;
 		}
 		catch
 		{
 		}
-		MinimumSize = new Size(Math.Min(880, rectangle.Width), Math.Min(580, rectangle.Height));
-		ClientSize = new Size(Math.Max(860, Math.Min(1320, rectangle.Width - 40)), Math.Max(540, Math.Min(840, rectangle.Height - 60)));
+		MinimumSize = new Size(Math.Min(880, area.Width), Math.Min(580, area.Height));
+		ClientSize = new Size(Math.Max(860, Math.Min(1320, area.Width - 40)), Math.Max(540, Math.Min(840, area.Height - 60)));
 		BackColor = T.Bg;
 		ForeColor = T.Text;
 		Font = T.F(9.5f, false);
@@ -127,25 +127,25 @@ internal partial class StallsForm : Form
 			BackColor = T.Nav
 		};
 		nav.Paint += PaintLogo;
-		int num = 96;
-		string[][] array = new string[6][]
+		int top = 96;
+		string[][] pages = new string[][]
 		{
-			new string[3] { LN.S("NNqYPOmZJOU="), LN.S("FNqYPOmZJOU="), LN.S("uTt0") },
-			new string[3] { LN.S("MsKOOv6cLeE="), LN.S("F8WTO+fQKPyQQOS6Sws="), LN.S("uTpb") },
-			new string[3] { LN.S("PNyIPQ=="), LN.S("HPyoPb/WYeGPXeazVA=="), LN.S("uTpZ") },
-			new string[3] { LN.S("KNucPPI="), LN.S("CNucPPI="), LN.S("uQBf") },
-			new string[3] { LN.S("KMmJOvaeJuE="), LN.S("DP+xbuyVNeaKWuKl"), LN.S("uTZk") },
-			new string[3] { LN.S("N8WeK/GDJA=="), LN.S("F8WeK/GDJA=="), LN.S("uTR4") }
+			new[] { LN.S("NNqYPOmZJOU="), LN.S("FNqYPOmZJOU="), LN.S("uTt0") },
+			new[] { LN.S("MsKOOv6cLeE="), LN.S("F8WTO+fQKPyQQOS6Sws="), LN.S("uTpb") },
+			new[] { LN.S("PNyIPQ=="), LN.S("HPyoPb/WYeGPXeazVA=="), LN.S("uTpZ") },
+			new[] { LN.S("KNucPPI="), LN.S("CNucPPI="), LN.S("uQBf") },
+			new[] { LN.S("KMmJOvaeJuE="), LN.S("DP+xbuyVNeaKWuKl"), LN.S("uTZk") },
+			new[] { LN.S("N8WeK/GDJA=="), LN.S("F8WeK/GDJA=="), LN.S("uTR4") }
 		};
-		foreach (string[] array2 in array)
+		foreach (string[] p in pages)
 		{
-			NavItem navItem = new NavItem(array2[1], array2[2])
+			NavItem navItem = new NavItem(p[1], p[2])
 			{
 				Left = 0,
-				Top = num,
+				Top = top,
 				Width = 236,
-				Tag = array2[0],
-				AccessibleName = array2[1]
+				Tag = p[0],
+				AccessibleName = p[1]
 			};
 			navItem.Click += delegate(object s, EventArgs e)
 			{
@@ -153,7 +153,7 @@ internal partial class StallsForm : Form
 			};
 			nav.Controls.Add(navItem);
 			navItems.Add(navItem);
-			num += 44;
+			top += 44;
 		}
 		lWsl = new Label
 		{
@@ -231,7 +231,7 @@ internal partial class StallsForm : Form
 		Controls.Add(nav);
 		tray = new NotifyIcon();
 		tray.Icon = Icon ?? SystemIcons.Application;
-		tray.Text = "WellaVel Stalls";
+		tray.Text = APP;
 		tray.Visible = true;
 		ContextMenuStrip contextMenuStrip = new ContextMenuStrip();
 		contextMenuStrip.Items.Add(LN.S("FNyYIL+8IPCrUfeyByu9ewfQfg=="), null, delegate
@@ -265,7 +265,7 @@ internal partial class StallsForm : Form
 		SizeChanged += delegate
 		{
 			ApplyNavMode();
-			if (base.WindowState != FormWindowState.Minimized)
+			if (WindowState != FormWindowState.Minimized)
 			{
 				relayout.Stop();
 				relayout.Start();
@@ -278,7 +278,7 @@ internal partial class StallsForm : Form
 		};
 		tick.Tick += delegate
 		{
-			if (base.Visible && base.WindowState != FormWindowState.Minimized && (page == LN.S("MsKOOv6cLeE=") || page == LN.S("NNqYPOmZJOU=")))
+			if (Visible && WindowState != FormWindowState.Minimized && (page == LN.S("MsKOOv6cLeE=") || page == LN.S("NNqYPOmZJOU=")))
 			{
 				RefreshAll(full: false);
 			}
@@ -296,7 +296,7 @@ internal partial class StallsForm : Form
 			try
 			{
 				IntPtr result = IntPtr.Zero;
-				Invoke((Delegate)new Action(delegate
+				Invoke(new Action(delegate
 				{
 					Form form = Form.ActiveForm ?? this;
 					result = form.Handle;
@@ -308,7 +308,7 @@ internal partial class StallsForm : Form
 				return IntPtr.Zero;
 			}
 		};
-		base.Shown += delegate
+		Shown += delegate
 		{
 			Show(page);
 			RefreshAll(full: true);
@@ -329,7 +329,7 @@ internal partial class StallsForm : Form
 			}
 			if (startPage == LN.S(""))
 			{
-				BeginInvoke((Delegate)new Action(delegate
+				BeginInvoke(new Action(delegate
 				{
 					NewInstall(LN.S(""));
 				}));
@@ -342,7 +342,7 @@ internal partial class StallsForm : Form
 		Graphics graphics = e.Graphics;
 		graphics.SmoothingMode = SmoothingMode.AntiAlias;
 		graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-		float dx = (compactNav ? ((float)(nav.Width - 40) / 2f - 22f) : 0f);
+		float dx = (compactNav ? ((nav.Width - 40) / 2f - 22f) : 0f);
 		graphics.TranslateTransform(dx, 0f);
 		using (GraphicsPath path = T.Round(new RectangleF(22f, 24f, 40f, 40f), 10f))
 		{
@@ -398,31 +398,31 @@ internal partial class StallsForm : Form
 		else
 		{
 			refreshing = true;
-			new Thread((ThreadStart)delegate
+			new Thread(delegate()
 			{
 				Wsl.Info inf = (full || !info.Installed) ? Wsl.Status() : info;
 				List<Wsl.Distro> ds = (inf.Installed ? Wsl.List() : new List<Wsl.Distro>());
 				List<Gpu> g2 = (full ? Gpus.Find() : gpus);
 				if (!full && gpus.Any((Gpu x) => x.Vendor == LN.S("")))
 				{
-					List<string[]> list = Gpus.Nvidia();
-					int num = 0;
-					foreach (Gpu item in from x in g2
+					List<string[]> rows = Gpus.Nvidia();
+					int n = 0;
+					foreach (Gpu g in from x in g2
 						where x.Vendor == LN.S("")
 						select x)
 					{
-						if (num < list.Count && long.TryParse(list[num][2], out var result))
+						if (n < rows.Count && long.TryParse(rows[n][2], out var used))
 						{
-							item.UsedMiB = result;
+							g.UsedMiB = used;
 						}
-						num++;
+						n++;
 					}
 				}
 				try
 				{
-					BeginInvoke((Delegate)new Action(delegate
+					BeginInvoke(new Action(delegate
 					{
-						bool flag = full || ds.Count != distros.Count || ds.Where((Wsl.Distro x, int n) => n >= distros.Count || x.Name != distros[n].Name || x.State != distros[n].State).Any();
+						bool changed = full || ds.Count != distros.Count || ds.Where((Wsl.Distro x, int n) => n >= distros.Count || x.Name != distros[n].Name || x.State != distros[n].State).Any();
 						info = inf;
 						distros = ds;
 						gpus = g2;
@@ -430,7 +430,7 @@ internal partial class StallsForm : Form
 						if (fullAgain)
 						{
 							fullAgain = false;
-							BeginInvoke((Delegate)new Action(delegate
+							BeginInvoke(new Action(delegate
 							{
 								RefreshAll(full: true);
 							}));
@@ -446,7 +446,7 @@ internal partial class StallsForm : Form
 						}
 						cfg.Save();
 						lWsl.Text = (info.Installed ? (LN.S("") + ((info.WslVersion != string.Empty) ? info.WslVersion : LN.S("c86IJ/OEbPuNHQ=="))) : LN.S("")) + LN.S("VqY=") + distros.Where((Wsl.Distro x) => x.Running).Count() + LN.S("") + distros.Count + LN.S("") + (licensed ? LN.S("F8WeK/GDJPY=") : LN.S("Hd6YK7+GJOCQXeq4"));
-						if ((flag && (page == LN.S("MsKOOv6cLeE=") || page == LN.S("NNqYPOmZJOU="))) || full)
+						if ((changed && (page == LN.S("MsKOOv6cLeE=") || page == LN.S("NNqYPOmZJOU="))) || full)
 						{
 							Show(page);
 						}
@@ -473,30 +473,30 @@ internal partial class StallsForm : Form
 		{
 			return;
 		}
-		bool flag = now.Count != before.Count || now.Any((Gpu g) => !before.Any((Gpu h) => h.Vendor == g.Vendor && h.Name == g.Name));
+		bool changed = now.Count != before.Count || now.Any((Gpu g) => !before.Any((Gpu h) => h.Vendor == g.Vendor && h.Name == g.Name));
 		gpus = now;
 		RefreshAll(full: true);
-		if (flag && gpuBits && MessageBox.Show(this, LN.S("dd6tL/eDJPqBXeyjByu9eVPhfCHRYj/OmHa1"), LN.S(""), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+		if (changed && gpuBits && MessageBox.Show(this, LN.S("dd6tL/eDJPqBXeyjByu9eVPhfCHRYj/OmHa1"), LN.S(""), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
 		{
 			List<string> running = distros.Where((Wsl.Distro d) => d.State == LN.S("")).Select((Wsl.Distro d) => d.Name).ToList();
 			List<Stall> models = Swarm.Running().ToList();
 			List<Gpu> g2 = gpus;
-			new Thread((ThreadStart)delegate
+			new Thread(delegate()
 			{
 				try
 				{
-					foreach (string item in running)
+					foreach (string name in running)
 					{
-						Wsl.Kill(item);
+						Wsl.Kill(name);
 					}
-					foreach (Stall item2 in models)
+					foreach (Stall stall in models)
 					{
-						Swarm.Start(item2, cfg, g2, null);
+						Swarm.Start(stall, cfg, g2, null);
 					}
 				}
 				catch (Exception ex)
 				{
-					BeginInvoke((Delegate)new Action(delegate
+					BeginInvoke(new Action(delegate
 					{
 						MessageBox.Show(this, ex.Message, APP);
 					}));
@@ -511,13 +511,13 @@ internal partial class StallsForm : Form
 	private string GetWindowsLlama(string want = null)
 	{
 		Swarm.ForgetFlags();
-		string text = ((!gpus.Any((Gpu g) => g.Vendor == LN.S("OsGZ"))) ? (gpus.Any((Gpu g) => g.Vendor == LN.S("")) ? LN.S("") : LN.S("")) : LN.S("KcOeIw=="));
-		string text2 = want ?? Ask.Text(this, LN.S(""), LN.S(""), text);
-		if (text2 == null)
+		string suggested = ((!gpus.Any((Gpu g) => g.Vendor == LN.S("OsGZ"))) ? (gpus.Any((Gpu g) => g.Vendor == LN.S("")) ? LN.S("") : LN.S("")) : LN.S("KcOeIw=="));
+		string answer = want ?? Ask.Text(this, LN.S(""), LN.S(""), suggested);
+		if (answer == null)
 		{
 			return null;
 		}
-		string kind = text2.Trim().ToLowerInvariant();
+		string kind = answer.Trim().ToLowerInvariant();
 		if (!new string[4]
 		{
 			LN.S("KcOeIw=="),
@@ -530,39 +530,39 @@ internal partial class StallsForm : Form
 			return null;
 		}
 		string got = null;
-		OpForm.Show(this, LN.S("") + kind + LN.S("cg=="), (Func<Action<string>, string>)(delegate(Action<string> log)
+		OpForm.Show(this, LN.S("") + kind + LN.S("cg=="), delegate(Action<string> log)
 		{
 			string error;
-			Dictionary<string, Wsl.Build> dictionary;
+			Dictionary<string, Wsl.Build> builds;
 			try
 			{
-				dictionary = Wsl.WindowsBuilds(out error);
+				builds = Wsl.WindowsBuilds(out error);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				return LN.S("eu+SO/OUYfyMQKW3VBPpXQLIRSvNIDfNgWT5ilbluAQYvG1JzDADx2o4wYV9uA==") + ex2.Message;
+				return LN.S("eu+SO/OUYfyMQKW3VBPpXQLIRSvNIDfNgWT5ilbluAQYvG1JzDADx2o4wYV9uA==") + ex.Message;
 			}
-			if (!dictionary.TryGetValue(kind, out var value))
+			if (!builds.TryGetValue(kind, out var build))
 			{
-				return LN.S("") + kind + LN.S("e86IJ/OUYeCKU+2iBxambUuUeTbKeXHKkjLw3Bc=") + string.Join(LN.S("d4w="), dictionary.Keys.ToArray()) + LN.S("coI=");
+				return LN.S("") + kind + LN.S("e86IJ/OUYeCKU+2iBxambUuUeTbKeXHKkjLw3Bc=") + string.Join(LN.S("d4w="), builds.Keys.ToArray()) + LN.S("coI=");
 			}
-			log(LN.S("") + value.Tag + LN.S("e4Hd") + value.Name + LN.S("e4Q=") + value.Size / 1048576 + LN.S(""));
-			string text3 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LN.S(""), LN.S("N8CcI/7dNvuNUOqhVA=="));
-			Directory.CreateDirectory(text3);
+			log(LN.S("") + build.Tag + LN.S("e4Hd") + build.Name + LN.S("e4Q=") + build.Size / 1048576 + LN.S(""));
+			string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), LN.S(""), LN.S("N8CcI/7dNvuNUOqhVA=="));
+			Directory.CreateDirectory(dir);
 			try
 			{
-				got = Wsl.GetWindowsLlama(value, text3, log);
+				got = Wsl.GetWindowsLlama(build, dir, log);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				return LN.S("eg==") + ex2.Message;
+				return LN.S("eg==") + ex.Message;
 			}
 			if (kind == LN.S("KcOeIw=="))
 			{
 				log(LN.S(""));
 			}
 			return LN.S("H8OTK6XQ") + got + ((want == null) ? LN.S("") : string.Empty);
-		}));
+		});
 		return got;
 	}
 
