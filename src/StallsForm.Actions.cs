@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 internal partial class StallsForm : Form
 {
-    // ---- actions (each one small, safe and obvious) ----
+    // ---- actions ----
 
     // Without a licence, starting a further stall is refused once two are
     // already running (or kept on).

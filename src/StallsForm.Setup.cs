@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 
 internal partial class StallsForm : Form
 {
-    // ---- redirector virtualization -----------------------------------------
+    // ---- virtualisation features -------------------------------------------
 
     // Enable what's missing; nothing is changed when everything is already on.
     string FeaturesOff(Action<string> log)
@@ -89,9 +89,9 @@ internal partial class StallsForm : Form
                                         + gh.S("") : string.Empty)
                 + gh.S("");
         });
-        var pick = cfg.Get(name, gh.S("LN+R")); pick.Role = gh.S("");
+        var stall = cfg.Get(name, gh.S("LN+R")); stall.Role = gh.S("");
         // A node that installed fine starts automatically.
-        if (run.Ok) pick.AutoStart = true;
+        if (run.Ok) stall.AutoStart = true;
         cfg.Save(); RefreshAll(false);
         // Offer to start with Windows so the node comes back after sign-in.
         if (run.Ok && !cfg.StartWithWindows
@@ -107,8 +107,8 @@ internal partial class StallsForm : Form
     string RemakeStall(string name, Action<string> log)
     {
         // Reinstall at the same place.
-        var me = Wsl.List().FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-        string dir = (me != null && me.BasePath != string.Empty) ? me.BasePath : Path.Combine(DefaultDir(), name);
+        var distro = Wsl.List().FirstOrDefault(x => x.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+        string dir = (distro != null && distro.BasePath != string.Empty) ? distro.BasePath : Path.Combine(DefaultDir(), name);
         var del = Wsl.Delete(name, log);
         if (!del.Ok) return gh.S("GMOIIvvQL/2XFPezShe/f0vIZTuPdT/Emir8lV/tvQo=") + name + gh.S("YYw=") + Wsl.Short(del.Out);
         var inst = Wsl.InstallDistro(gh.S(""), name, dir, log);
@@ -172,8 +172,8 @@ internal partial class StallsForm : Form
                 anyOk = true;
             }
             var have = Swarm.Installed(name);
-            var pk = cfg.Get(name, gh.S("LN+R")); pk.Role = gh.S("NsOZK/M=");   // a model stall
-            if (pk.Runtime == gh.S("OtmJIQ==") && have.Count > 0) pk.Runtime = have[0];   // show what's actually there
+            var stall = cfg.Get(name, gh.S("LN+R")); stall.Role = gh.S("NsOZK/M=");   // a model stall
+            if (stall.Runtime == gh.S("OtmJIQ==") && have.Count > 0) stall.Runtime = have[0];   // show what's actually there
             cfg.Save();
             if (have.Count == 0) return gh.S("") + name + gh.S("");
             return gh.S("") + name + gh.S("YYw=") + string.Join(gh.S("d4w="), have.ToArray()) + gh.S("dYy6J+mVYfuXFMKGcli6dgLfaC2DICXKliq1hxfltk4eoD0B0TAV2mZ09oEm6oQa+71KG+E=");
