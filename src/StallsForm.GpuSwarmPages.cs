@@ -10,8 +10,8 @@ internal partial class StallsForm : Form {
     Action(gh.S(""), gh.S("NcOPI/6c"), delegate {
       if (!licensed) { LicensedOnly(gh.S("")); return; }
       int n = 1;
-      while (cfg.Stalls.Any(x => x.Name == (gh.S("DMWTKvCHMrI=")) + n)) n++;
-      Stall s = cfg.Get((gh.S("DMWTKvCHMrI=")) + n, gh.S("LMWTKvCHMg=="));
+      while (cfg.Stalls.Any(x => x.Name == gh.S("DMWTKvCHMrI=") + n)) n++;
+      Stall s = cfg.Get(gh.S("DMWTKvCHMrI=") + n, gh.S("LMWTKvCHMg=="));
       cfg.Save();
       picked = s;
       Show(gh.S("PNyIPQ==")); });
@@ -33,7 +33,7 @@ internal partial class StallsForm : Form {
       Button(c0, gh.S(""), 18, 88, gh.S("K96UI/6COA=="), delegate { RescanGpus(); }, 140);
       return;
     }
-    List<Stall> eligible = cfg.Stalls.Where(s => s.Kind == (gh.S("LMWTKvCHMg==")) || distros.Any(d => d.Name.Equals(s.Name, StringComparison.OrdinalIgnoreCase))).ToList();
+    List<Stall> eligible = cfg.Stalls.Where(s => s.Kind == gh.S("LMWTKvCHMg==") || distros.Any(d => d.Name.Equals(s.Name, StringComparison.OrdinalIgnoreCase))).ToList();
     if (picked == null || !eligible.Contains(picked)) picked = eligible.FirstOrDefault();
 
     // one bar per GPU
@@ -43,7 +43,7 @@ internal partial class StallsForm : Form {
     int yy = 48;
     foreach (Gpu g in gpus) {
       GpuBar bar = new GpuBar { Gpu = g, Cfg = cfg, Editable = licensed, Selected = picked, Left = 18, Top = yy, Width = W - 36 };
-      bar.SliceChanged += delegate(Stall s) { foreach (GpuBar b2 in bars) b2.Invalidate(); SyncSliders(); SaveSoon(); };
+      bar.SliceChanged += delegate(Stall s) { foreach (GpuBar b in bars) b.Invalidate(); SyncSliders(); SaveSoon(); };
       bar.SlicePicked += delegate(Stall s) { picked = s; Show(gh.S("PNyIPQ==")); };
       bc.Controls.Add(bar);
       bars.Add(bar);
@@ -83,9 +83,9 @@ internal partial class StallsForm : Form {
     if (picked != null) {
       int ex = W - colW - 18;
       // Under 200px there is no room for slider + GB label side by side, so each GPU stacks.
-      bool narrow2 = ex - 400 < 200;
-      Card ec = AddCard(picked.Name, colW + 18, y, ex, Math.Max(220, 130 + gpus.Count * (narrow2 ? 66 : 56)),
-        picked.IsWindows ? (gh.S("")) : (gh.S("")));
+      bool narrow = ex - 400 < 200;
+      Card ec = AddCard(picked.Name, colW + 18, y, ex, Math.Max(220, 130 + gpus.Count * (narrow ? 66 : 56)),
+        picked.IsWindows ? gh.S("") : gh.S(""));
       ec.Stripe = T.Hex(picked.Color);
       // sliders
 
@@ -94,13 +94,13 @@ internal partial class StallsForm : Form {
       foreach (Gpu g in gpus) {
         long cur;
         picked.Slices.TryGetValue(g.Key, out cur);
-        CheckBox en = new CheckBox { Left = 18, Top = sy + 4, Width = narrow2 ? cw - 36 : 250, Height = 24,
+        CheckBox en = new CheckBox { Left = 18, Top = sy + 4, Width = narrow ? cw - 36 : 250, Height = 24,
           Text = g.Name, Checked = cur > 0, ForeColor = T.Text, Enabled = licensed, AutoEllipsis = true, BackColor = T.Card };
-        TrackBar tb = new TrackBar { Left = narrow2 ? 18 : 270, Top = narrow2 ? sy + 28 : sy, Width = narrow2 ? cw - 160 : cw - 400,
+        TrackBar tb = new TrackBar { Left = narrow ? 18 : 270, Top = narrow ? sy + 28 : sy, Width = narrow ? cw - 160 : cw - 400,
           Minimum = 0, Maximum = (int)Math.Max(1, g.TotalMiB / 256), TickStyle = TickStyle.None,
           Value = (int)Math.Min(g.TotalMiB / 256, cur / 256), Enabled = licensed && cur > 0, BackColor = T.Card };
-        Label lv = new Label { Left = cw - 136, Top = narrow2 ? sy + 32 : sy + 4, Width = 120, Height = 22,
-          Text = T.Gb(cur / 1024.0) + (gh.S("e4Pd")) + T.Gb(g.TotalGB), ForeColor = T.Muted, TextAlign = ContentAlignment.TopRight, BackColor = T.Card };
+        Label lv = new Label { Left = cw - 136, Top = narrow ? sy + 32 : sy + 4, Width = 120, Height = 22,
+          Text = T.Gb(cur / 1024.0) + gh.S("e4Pd") + T.Gb(g.TotalGB), ForeColor = T.Muted, TextAlign = ContentAlignment.TopRight, BackColor = T.Card };
         Gpu gl = g;
         bool setting = false;
         en.CheckedChanged += delegate {
@@ -111,24 +111,24 @@ internal partial class StallsForm : Form {
           picked.Slices[gl.Key] = def;
           tb.Enabled = en.Checked;
           setting = true; tb.Value = (int)Math.Min(tb.Maximum, def / 256); setting = false;
-          lv.Text = T.Gb(def / 1024.0) + (gh.S("e4Pd")) + T.Gb(gl.TotalGB);
-          foreach (GpuBar bbb in bars) bbb.Invalidate();
+          lv.Text = T.Gb(def / 1024.0) + gh.S("e4Pd") + T.Gb(gl.TotalGB);
+          foreach (GpuBar b in bars) b.Invalidate();
           SaveSoon();
         };
         tb.ValueChanged += delegate {
           if (setting) return;
           long mi = tb.Value * 256L;
           picked.Slices[gl.Key] = mi;
-          lv.Text = T.Gb(mi / 1024.0) + (gh.S("e4Pd")) + T.Gb(gl.TotalGB);
+          lv.Text = T.Gb(mi / 1024.0) + gh.S("e4Pd") + T.Gb(gl.TotalGB);
           lv.ForeColor = cfg.Promised(gl.Key, null) > gl.TotalMiB ? T.Bad : T.Muted;
-          foreach (GpuBar bbb in bars) bbb.Invalidate();
+          foreach (GpuBar b in bars) b.Invalidate();
           SaveSoon();
         };
         sliders[gl.Key] = Tuple.Create(tb, lv, en);
         ec.Controls.Add(en);
         ec.Controls.Add(tb);
         ec.Controls.Add(lv);
-        sy += narrow2 ? 66 : 56;
+        sy += narrow ? 66 : 56;
       }
       Size m = TextRenderer.MeasureText(gh.S(""), T.F(8.75f), new Size(cw - 36, 1000), TextFormatFlags.WordBreak);
       int srcH = m.Height + 6;
@@ -150,7 +150,7 @@ internal partial class StallsForm : Form {
       if (g == null) continue;
       int v = (int)Math.Min(kv.Value.Item1.Maximum, cur / 256);
       if (kv.Value.Item1.Value != v) kv.Value.Item1.Value = v;
-      kv.Value.Item2.Text = T.Gb(cur / 1024.0) + (gh.S("e4Pd")) + T.Gb(g.TotalGB);
+      kv.Value.Item2.Text = T.Gb(cur / 1024.0) + gh.S("e4Pd") + T.Gb(g.TotalGB);
     }
   }
 
@@ -168,11 +168,11 @@ internal partial class StallsForm : Form {
 
   void ShareEvenly() {
     foreach (Gpu g in gpus) {
-      List<Stall> using_ = cfg.Stalls.Where(s => { long v; return s.Slices.TryGetValue(g.Key, out v) && v > 0; }).ToList();
-      if (using_.Count == 0) continue;
-      long each = (g.TotalMiB - 512) / using_.Count;
+      List<Stall> sharing = cfg.Stalls.Where(s => { long v; return s.Slices.TryGetValue(g.Key, out v) && v > 0; }).ToList();
+      if (sharing.Count == 0) continue;
+      long each = (g.TotalMiB - 512) / sharing.Count;
       each = each / 256 * 256;
-      foreach (Stall s in using_) s.Slices[g.Key] = each;
+      foreach (Stall s in sharing) s.Slices[g.Key] = each;
     }
     cfg.Save();
     Show(gh.S("PNyIPQ=="));
