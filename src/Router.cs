@@ -61,9 +61,9 @@ public static bool Start(StallsConfig c, out string err) {
     if (running) return true;
     try {
         ServicePointManager.DefaultConnectionLimit=Math.Max(ServicePointManager.DefaultConnectionLimit,64);
-        var cfg=c.Router;
-        if (cfg.Network && cfg.ApiKey==string.Empty) cfg.ApiKey=NewKey();
-        listener=new TcpListener(cfg.Network?IPAddress.Any:IPAddress.Loopback, cfg.Port);
+        var R=c.Router;
+        if (R.Network && R.ApiKey==string.Empty) R.ApiKey=NewKey();
+        listener=new TcpListener(R.Network?IPAddress.Any:IPAddress.Loopback, R.Port);
         listener.Start();
         running=true; Problem=string.Empty;
     } catch (Exception ex) {
@@ -119,9 +119,9 @@ static void Handle(TcpClient cl) {
             path=path.TrimEnd('/'); if (path==string.Empty) path=gh.S("dA==");
 
             var body=new byte[0];
-            string cl0;
-            if (h.TryGetValue(gh.S("OMOTOvqeNb+PUeuxUxA="),out cl0)) {
-                long want; if (!long.TryParse(cl0,out want) || want<0 || want>64*1024*1024) { Send(s,413,gh.S("OtyNIvaTIOaKW+v5TQumdA=="),Err(gh.S("W9acJd6uKLyZUA=="))); return; }
+            string length;
+            if (h.TryGetValue(gh.S("OMOTOvqeNb+PUeuxUxA="),out length)) {
+                long want; if (!long.TryParse(length,out want) || want<0 || want>64*1024*1024) { Send(s,413,gh.S("OtyNIvaTIOaKW+v5TQumdA=="),Err(gh.S("W9acJd6uKLyZUA=="))); return; }
                 string exp;
                 if (h.TryGetValue(gh.S("PNacKO6fN+44WeKuQwa/d3SSfAi2hleia6s="),out exp) && exp.ToLowerInvariant().Contains(gh.S("LNacKO6fN+44KQ=="))) { var go=Encoding.ASCII.GetBytes(gh.S("Pt2eKvzdbfKQKOKqGhajN2GyKxrkPQ==")); s.Write(go,0,go.Length); }
                 body=new byte[want]; int got=0;
@@ -281,16 +281,16 @@ static void Collaborate(Out o, Dictionary<string,object> req, Job job, List<Targ
     Final(o,job,who,e=>WithNote(Prep(req,e),TeamNote(answers,e.Ctx)),answers[0].Text);
 }
 
-static List<Router.Target> Masters(Router.Target master, List<Router.Target> ready, List<Router.Answer> answered) {
-    Func<Router.Target,bool> ok=t=>answered==null || answered.Any(a=>a.Name==t.Name && a.Ok);
-    Func<Router.Target,bool> bad=t=>answered!=null && answered.Any(a=>a.Name==t.Name && !a.Ok);
-    var r=new List<Router.Target>();
+static List<Target> Masters(Target master, List<Target> ready, List<Answer> answered) {
+    Func<Target,bool> ok=t=>answered==null || answered.Any(a=>a.Name==t.Name && a.Ok);
+    Func<Target,bool> bad=t=>answered!=null && answered.Any(a=>a.Name==t.Name && !a.Ok);
+    var r=new List<Target>();
     if (!bad(master)) r.Add(master);
     r.AddRange(ready.Where(t=>t.Id!=master.Id && ok(t)).OrderByDescending(t=>t.Size));
     if (bad(master)) r.Add(master);   // last resort: its own answer might still be there
     return r.Take(3).ToList();         // at most three first — beyond that a bad day costs too long
 }
-static void Final(Out o, Job job, List<Router.Target> masters, Func<Router.Target,Dictionary<string,object>> body, string fallback) {
+static void Final(Out o, Job job, List<Target> masters, Func<Target,Dictionary<string,object>> body, string fallback) {
     var trail=string.Empty;            // who was asked and what happened — shown only if all of them failed
     foreach (var master in masters) {
         bool began; var err=FinalBy(o,job,master,body(master),out began);
