@@ -1,8 +1,6 @@
 internal class WslConfig {
     private readonly System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
     private System.Exception loadError;
-    public WslConfig() {
-    }
     public static WslConfig Load() {
         WslConfig config = new WslConfig();
         try {
