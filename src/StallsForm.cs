@@ -402,12 +402,12 @@ internal partial class StallsForm : Form
 			{
 				Wsl.Info inf = (full || !info.Installed) ? Wsl.Status() : info;
 				List<Wsl.Distro> ds = (inf.Installed ? Wsl.List() : new List<Wsl.Distro>());
-				List<Gpu> g2 = (full ? Gpus.Find() : gpus);
+				List<Gpu> found = (full ? Gpus.Find() : gpus);
 				if (!full && gpus.Any((Gpu x) => x.Vendor == LN.S("")))
 				{
 					List<string[]> rows = Gpus.Nvidia();
 					int n = 0;
-					foreach (Gpu g in from x in g2
+					foreach (Gpu g in from x in found
 						where x.Vendor == LN.S("")
 						select x)
 					{
@@ -425,7 +425,7 @@ internal partial class StallsForm : Form
 						bool changed = full || ds.Count != distros.Count || ds.Where((Wsl.Distro x, int n) => n >= distros.Count || x.Name != distros[n].Name || x.State != distros[n].State).Any();
 						info = inf;
 						distros = ds;
-						gpus = g2;
+						gpus = found;
 						refreshing = false;
 						if (fullAgain)
 						{
@@ -480,7 +480,7 @@ internal partial class StallsForm : Form
 		{
 			List<string> running = distros.Where((Wsl.Distro d) => d.State == LN.S("")).Select((Wsl.Distro d) => d.Name).ToList();
 			List<Stall> models = Swarm.Running().ToList();
-			List<Gpu> g2 = gpus;
+			List<Gpu> found = gpus;
 			new Thread(delegate()
 			{
 				try
@@ -491,7 +491,7 @@ internal partial class StallsForm : Form
 					}
 					foreach (Stall stall in models)
 					{
-						Swarm.Start(stall, cfg, g2, null);
+						Swarm.Start(stall, cfg, found, null);
 					}
 				}
 				catch (Exception ex)
