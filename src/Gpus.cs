@@ -82,13 +82,13 @@ static class VirtState
         State s = new State();
         try
         {
-            foreach (var o in new System.Management.ManagementObjectSearcher("SELECT InstallState FROM Win32_OptionalFeature WHERE Name='VirtualMachinePlatform'").Get())
+            foreach (var o in new ManagementObjectSearcher("SELECT InstallState FROM Win32_OptionalFeature WHERE Name='VirtualMachinePlatform'").Get())
                 s.VmpOn = Convert.ToUInt32(o["InstallState"]) == 1;
         }
         catch { }
         try
         {
-            foreach (var o in new System.Management.ManagementObjectSearcher("SELECT HypervisorPresent FROM Win32_ComputerSystem").Get())
+            foreach (var o in new ManagementObjectSearcher("SELECT HypervisorPresent FROM Win32_ComputerSystem").Get())
                 s.HypervisorRunning = o["HypervisorPresent"] is bool b && b;
         }
         catch { }
